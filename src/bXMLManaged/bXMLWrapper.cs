@@ -160,6 +160,17 @@ namespace bXMLManaged
             Initialise();
         }
         /// <summary>
+        /// Settings of a wrapper made without a file: the conversion factor starts at 1.
+        /// </summary>
+        private void Initialise()
+        {
+            conversionFactor = 1;
+        }
+        ~bXMLWrapper()
+        {
+            Dispose(false);
+        }
+        /// <summary>
         /// Finalizer path. It routes to the public Dispose, which ends in Dispose(true).
         /// </summary>
         private void DisposeFromFinalizer()
