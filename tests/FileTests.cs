@@ -206,6 +206,14 @@ public unsafe class FileTests
                 reader.bXMLFile_SetFilename(cut);
                 reader.bXMLFile_ReadBinary();
             }
+            int start = 12 + BitConverter.ToInt32(whole, 8);
+            foreach (int offset in new[] { start, start + 8, start + 16 })
+            {
+                byte[] damaged = (byte[])whole.Clone();
+                BitConverter.GetBytes(1000).CopyTo(damaged, offset);
+                File.WriteAllBytes(cut, damaged);
+                reader.bXMLFile_ReadBinary();
+            }
             Assert.Equal(root, reader.RootElement());
             Assert.Equal(size, reader.bXMLDoc_GetSize());
         }
