@@ -82,6 +82,9 @@ internal partial class Module1
 		}
 	}
 
+	/// <summary>
+	/// Whether the module runs in the process's default domain.
+	/// </summary>
 	internal static bool px()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
@@ -134,6 +137,9 @@ internal partial class Module1
 		UninitializeDefaultDomain(null);
 	}
 
+	/// <summary>
+	/// Keeps value as the domain handle; rf gives it back and rg lets it go.
+	/// </summary>
 	internal unsafe static void re(object value)
 	{
 		domainHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
@@ -153,6 +159,9 @@ internal partial class Module1
 		}
 	}
 
+	/// <summary>
+	/// The app domain's exit list, run when the domain unloads; _exit_callback runs the process's.
+	/// </summary>
 	internal unsafe static void _app_exit_callback()
 	{
 		ExitListRun(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
