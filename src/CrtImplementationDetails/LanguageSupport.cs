@@ -36,7 +36,5 @@ namespace CrtImplementationDetails
 /// </summary>
 internal enum __enative_startup_state
 {
-    __uninitialized,
-    __initializing,
-    __initialized
+    __uninitialized
 }
