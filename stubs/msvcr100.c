@@ -338,10 +338,6 @@ int _gcvt_s(char *buffer, unsigned int sizeInBytes, double value, int digits)
 
     if (!buffer || sizeInBytes == 0)
         return EINVAL_;
-    if (digits < 0)
-        digits = 0;
-    if (digits > 1000)
-        digits = 1000;
     loc = get_c_locale();
     if (loc)
         old = uselocale(loc);   /* '.' whatever setlocale() said */
