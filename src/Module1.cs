@@ -1137,7 +1137,7 @@ internal partial class Module1
 					if (*(int*)((byte*)item + 4) == id && *(int*)item == name)
 					{
 						result = item;
-						*(int*)((byte*)f + 36) = index;
+						*(int*)((byte*)f + 36) = count - 1 - index;
 						break;
 					}
 					item = (bXMLRef*)((byte*)item - 16);
@@ -1304,7 +1304,7 @@ internal partial class Module1
 		}
 		ulong* cached = (ulong*)BufferAt((bXMLBuffer*)((byte*)f + 44), (uint)(which << 3));
 		ulong pos;
-		if (cached != null)
+		if (cached != null && (uint)(which << 3) < BufferSize((bXMLBuffer*)((byte*)f + 44)))
 		{
 			pos = *cached;
 		}
@@ -1436,11 +1436,11 @@ internal partial class Module1
 			return 0u;
 		}
 		byte* target = (byte*)data;
-		// A short final window ends the loop through the size check. The return value can then be
-		// below the requested length.
+		// A refill that reads nothing at the end of the file ends the loop. The return value can
+		// then be below the requested length.
 		while ((ulong)((long)len + *(long*)((byte*)f + 48)) > BufferSize(buffer))
 		{
-			if (len <= 0u)
+			if (len <= 0u || BufferSize(buffer) == 0u)
 			{
 				return total;
 			}

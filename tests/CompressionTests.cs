@@ -126,6 +126,13 @@ public unsafe class CompressionTests
             Assert.Equal(1, Module1.NavGotoChild(nav, 4, copy));
             Assert.Equal(1, Module1.NavChildCount(copy));
             Assert.Equal(0, Module1.NavGotoChild(nav, 5, copy));
+            // A child cache holding only the first child's position is not used for the fifth.
+            bXMLBuffer* cache = (bXMLBuffer*)((byte*)nav + 44);
+            Module1.it(cache, 8u);
+            *(ulong*)Module1.BufferAt(cache, 0u) = Module1.jo((bXMLChunk*)(*(int*)((byte*)nav + 12)), 0, 0uL);
+            Assert.Equal(1, Module1.NavGotoChild(nav, 4, copy));
+            Assert.Equal(Module1.jo((bXMLChunk*)(*(int*)((byte*)nav + 12)), 4, 0uL), *(ulong*)((byte*)copy + 16));
+            Module1.BufferFree(cache);
 
             byte* path = stackalloc byte[12];
             Module1.BlockClear(path, 12);

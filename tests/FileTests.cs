@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Xml;
 using bXMLManaged;
 using Xunit;
@@ -255,6 +257,22 @@ public unsafe class FileTests
             Assert.Equal(5000, reader.ChildCount(group));
             Assert.Equal(5000, reader.GetRealAttribute((IntPtr)Module1.ElementChild((bXMLElement*)group, 4999), Id));
         }
+        // Asked for more than the file holds, the read ends at the end of the file.
+        bXMLFile* opened = nativeWrapper.bXMLFile_ctor((bXMLFile*)nativeWrapper.allocMemory(120));
+        fixed (char* name = file)
+        {
+            nativeWrapper.bXMLFile_SetFilename(opened, name);
+        }
+        IntPtr stream = (IntPtr)((byte*)opened + 24);
+        Assert.Equal(1, Module1.oa((bXMLFileStream*)stream, 1));
+        uint length = (uint)new FileInfo(file).Length;
+        IntPtr into = Marshal.AllocHGlobal((int)length + 100);
+        var read = Task.Run(() => Module1.StreamRead((bXMLFileStream*)stream, (void*)into, length + 100));
+        Assert.True(read.Wait(10000));
+        Assert.Equal(length, read.Result);
+        Marshal.FreeHGlobal(into);
+        nativeWrapper.bXMLFile_dtor(opened);
+        nativeWrapper.delete(opened);
         File.Delete(file);
     }
 }

@@ -225,6 +225,8 @@ namespace bXMLManaged
                 nativeWrapper.delete(ptr);
                 Tags = null;
             }
+            nativeWrapper.delete(bXMLNavUnman);
+            bXMLNavUnman = null;
         }
         /// <summary>
         /// tag is a caller index and is translated through Tags. The native call adds the child and
@@ -634,11 +636,17 @@ namespace bXMLManaged
             nativeWrapper.bXMLData_SetArray(DataPtr, data, len);
         }
         /// <summary>
-        /// Builds a file and binds it to the current document. Any file already held is not
-        /// destroyed here.
+        /// Builds a file and binds it to the current document. Any file already held is first
+        /// released from the document and destroyed.
         /// </summary>
         public void Create_bXMLFile()
         {
+            if(bXMLFileUnman != null)
+            {
+                nativeWrapper.bXMLFile_SetDocument(bXMLFileUnman, bXMLDocUnman, 0);
+                nativeWrapper.bXMLFile_dtor(bXMLFileUnman);
+                nativeWrapper.delete(bXMLFileUnman);
+            }
             bXMLFile* fileMemory = (bXMLFile*)nativeWrapper.allocMemory(120);
             bXMLFile* file;
             bool constructed = false;
@@ -709,6 +717,7 @@ namespace bXMLManaged
         /// </summary>
         public void Create_bXMLNav()
         {
+            nativeWrapper.delete(bXMLNavUnman);
             bXMLNav* navMemory = (bXMLNav*)nativeWrapper.allocMemory(56);
             bXMLNav* nav;
             bool constructed = false;
