@@ -4,9 +4,9 @@ internal partial class Module1
 {
 	/// <summary>
 	/// Compresses the buffer's bytes in place with compress2 at level, keeping their size in the
-	/// first 4 bytes for iv.
+	/// first 4 bytes for BufferUncompress.
 	/// </summary>
-	internal unsafe static void iu(bXMLBuffer* f, int level)
+	internal unsafe static void BufferCompress(bXMLBuffer* f, int level)
 	{
 		uint size = BufferSize(f);
 		uint packedSize = compressBound(size);
@@ -19,9 +19,9 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Undoes iu: the buffer holds the original bytes again.
+	/// Undoes BufferCompress: the buffer holds the original bytes again.
 	/// </summary>
-	internal unsafe static void iv(bXMLBuffer* f)
+	internal unsafe static void BufferUncompress(bXMLBuffer* f)
 	{
 		uint packedSize = BufferSize(f);
 		if (packedSize < 4u)
@@ -37,7 +37,7 @@ internal partial class Module1
 		*(int*)((byte*)f + 4) = (int)size;
 	}
 
-	internal unsafe static void ix(bXMLChunk* f)
+	internal unsafe static void ChunkDestroy(bXMLChunk* f)
 	{
 		BufferDestroy((bXMLBuffer*)f);
 		*(int*)((byte*)f + 8) = 0;
@@ -53,7 +53,7 @@ internal partial class Module1
 		uint size = BufferSize((bXMLBuffer*)f);
 		if (length + len > size)
 		{
-			it((bXMLBuffer*)f, Math.Max(length + len, size << 1));
+			BufferResize((bXMLBuffer*)f, Math.Max(length + len, size << 1));
 		}
 		memmove(BufferAt((bXMLBuffer*)f, length), data, len);
 		*(long*)((byte*)f + 16) = length + len;
@@ -98,13 +98,13 @@ internal partial class Module1
 		switch (type)
 		{
 		case 0:
-			ko(f, (value != 0) ? (char*)(record + 8) : null, value);
+			DataSetText(f, (value != 0) ? (char*)(record + 8) : null, value);
 			break;
 		case 4:
-			kr(f, (nint)(record + 8), value);
+			DataSetRealArray(f, (nint)(record + 8), value);
 			break;
 		case 5:
-			ks(f, (nint)(record + 8), value);
+			DataSetIntArray(f, (nint)(record + 8), value);
 			break;
 		default:
 			DataClear(f);
@@ -137,7 +137,7 @@ internal partial class Module1
 	{
 		int tag = *(int*)((byte*)f + 4);
 		int compressed = *(int*)((byte*)f + 28);
-		int marked = (keys != null && (compressed != 0 || ib(keys, tag) >= 0)) ? 0x40000000 : 0;
+		int marked = (keys != null && (compressed != 0 || TagArrayFind(keys, tag) >= 0)) ? 0x40000000 : 0;
 		int expanded = (compressed != 0 && ElementChildCount(f) == 0) ? 1 : 0;
 		if (expanded != 0)
 		{
@@ -182,7 +182,7 @@ internal partial class Module1
 		for (int count = *(int*)(record + 4) & 0x3FFFFFFF; count > 0; count--)
 		{
 			int name = (tags != null) ? tags[*(int*)data] : *(int*)data;
-			DataRead((bXMLData*)((byte*)md(f, name, 0, 0) + 4), data + 4);
+			DataRead((bXMLData*)((byte*)ElementAddAttrib(f, name, 0, 0) + 4), data + 4);
 			data = data + 4 + RecordDataSize(data + 4);
 		}
 		ElementReadChildren(f, record, tags);
@@ -198,7 +198,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void ElementReadChildren(bXMLElement* f, byte* record, int* tags)
 	{
-		g* children = (g*)(uint)(*(int*)((byte*)f + 20));
+		bXMLElementArray* children = (bXMLElementArray*)(uint)(*(int*)((byte*)f + 20));
 		byte* child = record + RecordFirstChild(record);
 		for (int count = *(int*)(record + 8); count > 0; count--)
 		{
@@ -231,7 +231,7 @@ internal partial class Module1
 		ChunkCompress(chunk);
 		if (keepKids == 0)
 		{
-			ElementArrayClear((g*)(uint)(*(int*)((byte*)f + 20)));
+			ElementArrayClear((bXMLElementArray*)(uint)(*(int*)((byte*)f + 20)));
 		}
 		return 1;
 	}
@@ -240,7 +240,7 @@ internal partial class Module1
 	/// With expand set, brings back a compressed element's children from its chunk, unless they
 	/// are still in memory.
 	/// </summary>
-	internal unsafe static void mo(bXMLElement* f, int expand)
+	internal unsafe static void ElementExpand(bXMLElement* f, int expand)
 	{
 		uint chunk = (uint)(*(int*)((byte*)f + 28));
 		if (expand != 0 && chunk != 0 && ElementChildCount(f) == 0)
@@ -270,14 +270,14 @@ internal partial class Module1
 				ElementCompress(f, 0);
 			}
 			ChunkCompress((bXMLChunk*)chunk);
-			ElementArrayClear((g*)(uint)(*(int*)((byte*)f + 20)));
+			ElementArrayClear((bXMLElementArray*)(uint)(*(int*)((byte*)f + 20)));
 		}
 	}
 
 	/// <summary>
 	/// Child count of the record at pos.
 	/// </summary>
-	internal unsafe static int jn(bXMLChunk* f, ulong pos)
+	internal unsafe static int ChunkChildCount(bXMLChunk* f, ulong pos)
 	{
 		ChunkUncompress(f);
 		return *(int*)(BufferAt((bXMLBuffer*)f, (uint)pos) + 8);
@@ -286,9 +286,9 @@ internal partial class Module1
 	/// <summary>
 	/// Position of child which of the record at pos, or 0 when there is no such child.
 	/// </summary>
-	internal unsafe static ulong jo(bXMLChunk* f, int which, ulong pos)
+	internal unsafe static ulong ChunkChild(bXMLChunk* f, int which, ulong pos)
 	{
-		if (which < 0 || which >= jn(f, pos))
+		if (which < 0 || which >= ChunkChildCount(f, pos))
 		{
 			return 0uL;
 		}
@@ -304,9 +304,9 @@ internal partial class Module1
 	/// <summary>
 	/// Position of the first child with tag of the record at pos, or 0 when there is none.
 	/// </summary>
-	internal unsafe static ulong jp(bXMLChunk* f, int tag, ulong pos)
+	internal unsafe static ulong ChunkChildByTag(bXMLChunk* f, int tag, ulong pos)
 	{
-		int count = jn(f, pos);
+		int count = ChunkChildCount(f, pos);
 		byte* data = BufferAt((bXMLBuffer*)f, 0u);
 		ulong child = pos + RecordFirstChild(data + pos);
 		for (; count > 0; count--)
@@ -338,7 +338,7 @@ internal partial class Module1
 	/// Moves nav to the record at pos of f's chunk. The child positions nav had cached no longer
 	/// apply.
 	/// </summary>
-	internal unsafe static void nm(bXMLNav* f, ulong pos, bXMLNav* nav)
+	internal unsafe static void NavMoveTo(bXMLNav* f, ulong pos, bXMLNav* nav)
 	{
 		*(int*)((byte*)nav + 12) = *(int*)((byte*)f + 12);
 		*(long*)((byte*)nav + 16) = (long)pos;

@@ -6,13 +6,13 @@ internal partial class Module1
 	/// Written by ElementArrayClear, AttribArrayClear, ChunkArrayClear and TextUnquote when they
 	/// meet a slot they cannot reach.
 	/// </summary>
-	internal static int bb;
+	internal static int unreachableElement;
 
-	internal static int ba;
+	internal static int unreachableAttrib;
 
-	internal static int gk;
+	internal static int unreachableChunk;
 
-	internal static char gl;
+	internal static char unreachableChar;
 
 	/// <summary>
 	/// Zeroes size bytes from f.
@@ -28,7 +28,7 @@ internal partial class Module1
 	/// <summary>
 	/// Resizes the buffer to size bytes, keeping the bytes that fit. A size of 0 frees it.
 	/// </summary>
-	internal unsafe static void it(bXMLBuffer* f, uint size)
+	internal unsafe static void BufferResize(bXMLBuffer* f, uint size)
 	{
 		if (size == 0)
 		{
@@ -46,7 +46,7 @@ internal partial class Module1
 	/// <summary>
 	/// Copies up to len bytes from offset into target and returns how many it copied.
 	/// </summary>
-	internal unsafe static uint io(bXMLBuffer* f, void* target, uint offset, uint len)
+	internal unsafe static uint BufferRead(bXMLBuffer* f, void* target, uint offset, uint len)
 	{
 		uint size = BufferSize(f);
 		if (offset >= size)
@@ -64,14 +64,14 @@ internal partial class Module1
 	internal unsafe static void BufferAssign(bXMLBuffer* f, bXMLBuffer* other)
 	{
 		uint size = BufferSize(other);
-		it(f, size);
+		BufferResize(f, size);
 		if (size != 0)
 		{
 			memmove(BufferAt(f, 0u), BufferAt(other, 0u), size);
 		}
 	}
 
-	internal unsafe static int* ia(bXMLTagArray* f, int index)
+	internal unsafe static int* TagArrayAt(bXMLTagArray* f, int index)
 	{
 		return (int*)BufferAt((bXMLBuffer*)f, (uint)(index << 2));
 	}
@@ -79,11 +79,11 @@ internal partial class Module1
 	/// <summary>
 	/// Returns the position of tag in the array, or -1.
 	/// </summary>
-	internal unsafe static int ib(bXMLTagArray* f, int tag)
+	internal unsafe static int TagArrayFind(bXMLTagArray* f, int tag)
 	{
 		for (int index = 0; index < TagArrayCount(f); index++)
 		{
-			if (*ia(f, index) == tag)
+			if (*TagArrayAt(f, index) == tag)
 			{
 				return index;
 			}
@@ -91,11 +91,11 @@ internal partial class Module1
 		return -1;
 	}
 
-	internal unsafe static void ic(bXMLTagArray* f, int tag)
+	internal unsafe static void TagArrayAdd(bXMLTagArray* f, int tag)
 	{
 		int count = TagArrayCount(f);
-		it((bXMLBuffer*)f, (uint)((count + 1) << 2));
-		*ia(f, count) = tag;
+		BufferResize((bXMLBuffer*)f, (uint)((count + 1) << 2));
+		*TagArrayAt(f, count) = tag;
 		*(int*)((byte*)f + 8) = count + 1;
 	}
 
@@ -112,7 +112,7 @@ internal partial class Module1
 		return length;
 	}
 
-	internal unsafe static char* oq(bXMLText* f, int index)
+	internal unsafe static char* TextAt(bXMLText* f, int index)
 	{
 		return (char*)BufferAt((bXMLBuffer*)f, (uint)(index << 1));
 	}
@@ -120,15 +120,15 @@ internal partial class Module1
 	/// <summary>
 	/// The characters from index on, to be written out as they are.
 	/// </summary>
-	internal unsafe static char* ot(bXMLText* f, int index)
+	internal unsafe static char* TextChars(bXMLText* f, int index)
 	{
-		return oq(f, index);
+		return TextAt(f, index);
 	}
 
 	/// <summary>
 	/// Appends other. The buffer always holds a terminator after the length at offset 8.
 	/// </summary>
-	internal unsafe static void ow(bXMLText* f, char* other)
+	internal unsafe static void TextConcat(bXMLText* f, char* other)
 	{
 		if (other == null)
 		{
@@ -136,38 +136,38 @@ internal partial class Module1
 		}
 		int added = TextLength(other);
 		int length = TextLength(f);
-		it((bXMLBuffer*)f, (uint)((length + added + 1) << 1));
-		memmove(oq(f, length), other, (uint)((added + 1) << 1));
+		BufferResize((bXMLBuffer*)f, (uint)((length + added + 1) << 1));
+		memmove(TextAt(f, length), other, (uint)((added + 1) << 1));
 		*(int*)((byte*)f + 8) = length + added;
 	}
 
-	internal unsafe static void ow(bXMLText* f, char other)
+	internal unsafe static void TextConcat(bXMLText* f, char other)
 	{
 		char* text = stackalloc char[2];
 		text[0] = other;
 		text[1] = '\0';
-		ow(f, text);
+		TextConcat(f, text);
 	}
 
 	internal unsafe static bXMLText* TextAppend(bXMLText* f, string other)
 	{
 		fixed (char* text = other)
 		{
-			ow(f, text);
+			TextConcat(f, text);
 		}
 		return f;
 	}
 
-	internal unsafe static void oy(bXMLText* f, char* other)
+	internal unsafe static void TextSet(bXMLText* f, char* other)
 	{
 		TextClear(f);
-		ow(f, other);
+		TextConcat(f, other);
 	}
 
 	/// <summary>
 	/// Drops front characters from the start of the text and back characters from its end.
 	/// </summary>
-	internal unsafe static void pe(bXMLText* f, int front, int back)
+	internal unsafe static void TextTrim(bXMLText* f, int front, int back)
 	{
 		int length = TextLength(f) - front - back;
 		if (length <= 0)
@@ -175,7 +175,7 @@ internal partial class Module1
 			TextClear(f);
 			return;
 		}
-		char* text = oq(f, 0);
+		char* text = TextAt(f, 0);
 		memmove(text, text + front, (uint)(length << 1));
 		text[length] = '\0';
 		*(int*)((byte*)f + 8) = length;
@@ -185,7 +185,7 @@ internal partial class Module1
 	/// Stores len characters of text, or with len 0 those up to the terminator. The copy keeps a
 	/// terminator after them; the count is the number of characters, and no text leaves no block.
 	/// </summary>
-	internal unsafe static void ko(bXMLData* f, char* data, int len)
+	internal unsafe static void DataSetText(bXMLData* f, char* data, int len)
 	{
 		DataClear(f);
 		if (data != null && len == 0)
@@ -205,7 +205,7 @@ internal partial class Module1
 	/// <summary>
 	/// Stores a copy of the count doubles at the address data.
 	/// </summary>
-	internal unsafe static void kr(bXMLData* f, nint data, int count)
+	internal unsafe static void DataSetRealArray(bXMLData* f, nint data, int count)
 	{
 		DataSetArray(f, 4, (void*)data, count, 8);
 	}
@@ -213,7 +213,7 @@ internal partial class Module1
 	/// <summary>
 	/// Stores a copy of the count ints at the address data.
 	/// </summary>
-	internal unsafe static void ks(bXMLData* f, nint data, int count)
+	internal unsafe static void DataSetIntArray(bXMLData* f, nint data, int count)
 	{
 		DataSetArray(f, 5, (void*)data, count, 4);
 	}
@@ -262,12 +262,12 @@ internal partial class Module1
 	/// <summary>
 	/// Appends word after the others and returns its index.
 	/// </summary>
-	internal unsafe static int le(bXMLDictionary* f, char* word)
+	internal unsafe static int DictionaryAppend(bXMLDictionary* f, char* word)
 	{
 		uint bytes = (uint)((TextLength(word) + 1) << 1);
 		uint used = (uint)(*(long*)((byte*)f + 8));
 		bXMLBuffer* words = (bXMLBuffer*)((byte*)f + 16);
-		it(words, used + bytes);
+		BufferResize(words, used + bytes);
 		memmove(BufferAt(words, used), word, bytes);
 		*(long*)((byte*)f + 8) = used + bytes;
 		*(int*)f = *(int*)f + 1;
@@ -295,7 +295,7 @@ internal partial class Module1
 	/// Builds a document in place with the given root (0 for none) and an empty dictionary that
 	/// ignores case when ignoreCase is set.
 	/// </summary>
-	internal unsafe static bXMLDoc* ln(bXMLDoc* f, int root, int ignoreCase)
+	internal unsafe static bXMLDoc* DocInit(bXMLDoc* f, int root, int ignoreCase)
 	{
 		BlockClear(f, 56);
 		*(int*)((byte*)f + 4) = root;
@@ -306,12 +306,12 @@ internal partial class Module1
 	/// <summary>
 	/// Frees the root element and the dictionary.
 	/// </summary>
-	internal unsafe static void lo(bXMLDoc* f)
+	internal unsafe static void DocDestroy(bXMLDoc* f)
 	{
 		uint root = (uint)(*(int*)((byte*)f + 4));
 		if (root != 0)
 		{
-			lx((bXMLElement*)root);
+			ElementDestroy((bXMLElement*)root);
 			delete((void*)root);
 			*(int*)((byte*)f + 4) = 0;
 		}
@@ -329,12 +329,12 @@ internal partial class Module1
 		DataInit((bXMLData*)((byte*)f + 8));
 		if (data != null)
 		{
-			ko((bXMLData*)((byte*)f + 8), data, 0);
+			DataSetText((bXMLData*)((byte*)f + 8), data, 0);
 		}
-		g* children = (g*)@new(12u);
+		bXMLElementArray* children = (bXMLElementArray*)@new(12u);
 		BlockClear(children, 12);
 		*(int*)((byte*)f + 20) = (int)children;
-		h* attributes = (h*)@new(12u);
+		bXMLAttribArray* attributes = (bXMLAttribArray*)@new(12u);
 		BlockClear(attributes, 12);
 		*(int*)((byte*)f + 24) = (int)attributes;
 		*(int*)((byte*)f + 28) = (int)chunk;
@@ -344,19 +344,19 @@ internal partial class Module1
 	/// <summary>
 	/// Frees what the element owns: its data, attributes, children and compressed form.
 	/// </summary>
-	internal unsafe static void lx(bXMLElement* f)
+	internal unsafe static void ElementDestroy(bXMLElement* f)
 	{
 		DataDestroy((bXMLData*)((byte*)f + 8));
-		h* attributes = (h*)(uint)(*(int*)((byte*)f + 24));
+		bXMLAttribArray* attributes = (bXMLAttribArray*)(uint)(*(int*)((byte*)f + 24));
 		AttribArrayClear(attributes);
 		delete(attributes);
-		g* children = (g*)(uint)(*(int*)((byte*)f + 20));
+		bXMLElementArray* children = (bXMLElementArray*)(uint)(*(int*)((byte*)f + 20));
 		ElementArrayClear(children);
 		delete(children);
 		uint chunk = (uint)(*(int*)((byte*)f + 28));
 		if (chunk != 0)
 		{
-			ix((bXMLChunk*)chunk);
+			ChunkDestroy((bXMLChunk*)chunk);
 			delete((void*)chunk);
 		}
 		*(int*)((byte*)f + 20) = 0;
@@ -368,7 +368,7 @@ internal partial class Module1
 	/// Bytes the element owns below itself: its data, its attributes, each child with its 32 bytes,
 	/// and its compressed form.
 	/// </summary>
-	internal unsafe static ulong mm(bXMLElement* f)
+	internal unsafe static ulong ElementExtraSize(bXMLElement* f)
 	{
 		ulong size = DataExtraSize((bXMLData*)((byte*)f + 8));
 		for (int index = 0; index < ElementAttribCount(f); index++)
@@ -377,7 +377,7 @@ internal partial class Module1
 		}
 		for (int index = 0; index < ElementChildCount(f); index++)
 		{
-			size = size + mm(ElementChild(f, index)) + 32;
+			size = size + ElementExtraSize(ElementChild(f, index)) + 32;
 		}
 		uint chunk = (uint)(*(int*)((byte*)f + 28));
 		if (chunk != 0)
@@ -390,7 +390,7 @@ internal partial class Module1
 	/// <summary>
 	/// Inserts item at pos, or at the end when pos is -1 or past it.
 	/// </summary>
-	internal unsafe static void ElementArrayInsert(g* f, bXMLElement* item, int pos)
+	internal unsafe static void ElementArrayInsert(bXMLElementArray* f, bXMLElement* item, int pos)
 	{
 		int count = *(int*)((byte*)f + 8);
 		if (pos < 0 || pos > count)
@@ -410,7 +410,7 @@ internal partial class Module1
 	{
 		bXMLElement* child = (bXMLElement*)@new(32u);
 		ElementInit(child, tag, data, null);
-		ElementArrayInsert((g*)(uint)(*(int*)((byte*)f + 20)), child, -1);
+		ElementArrayInsert((bXMLElementArray*)(uint)(*(int*)((byte*)f + 20)), child, -1);
 		return child;
 	}
 
@@ -475,7 +475,7 @@ internal partial class Module1
 	/// Returns the attribute called name; when there is none, adds it with data of the given type
 	/// and value.
 	/// </summary>
-	internal unsafe static bXMLAttrib* md(bXMLElement* f, int name, int type, int value)
+	internal unsafe static bXMLAttrib* ElementAddAttrib(bXMLElement* f, int name, int type, int value)
 	{
 		bXMLAttrib* attribute = ElementGetAttrib(f, name);
 		if (attribute == null)
@@ -485,7 +485,7 @@ internal partial class Module1
 			bXMLData* data = DataInit((bXMLData*)((byte*)attribute + 4));
 			*(byte*)data = (byte)type;
 			*(int*)((byte*)data + 4) = value;
-			h* attributes = (h*)(uint)(*(int*)((byte*)f + 24));
+			bXMLAttribArray* attributes = (bXMLAttribArray*)(uint)(*(int*)((byte*)f + 24));
 			int count = *(int*)((byte*)attributes + 8);
 			AttribArraySetCount(attributes, count + 1);
 			*(int*)BufferAt((bXMLBuffer*)attributes, (uint)(count << 2)) = (int)attribute;

@@ -16,9 +16,9 @@ internal partial class Module1
 	/// Opens the file named at offset 56 for reading (read set) or writing from empty. Returns 0
 	/// when it cannot.
 	/// </summary>
-	internal unsafe static int oa(bXMLFileStream* f, int read)
+	internal unsafe static int StreamOpen(bXMLFileStream* f, int read)
 	{
-		char* name = oq((bXMLText*)((byte*)f + 56), 0);
+		char* name = TextAt((bXMLText*)((byte*)f + 56), 0);
 		if (name == null)
 		{
 			return 0;
@@ -37,7 +37,7 @@ internal partial class Module1
 	/// <summary>
 	/// Reads len bytes at pos into buf and returns how many came; offset 24 then stands after them.
 	/// </summary>
-	internal unsafe static uint of(bXMLFileStream* f, ulong pos, void* buf, uint len)
+	internal unsafe static uint StreamReadAt(bXMLFileStream* f, ulong pos, void* buf, uint len)
 	{
 		int high = (int)(pos >> 32);
 		uint done = 0u;
@@ -50,7 +50,7 @@ internal partial class Module1
 	/// <summary>
 	/// Writes len bytes of buf at pos and returns how many went; offset 24 then stands after them.
 	/// </summary>
-	internal unsafe static uint og(bXMLFileStream* f, ulong pos, void* buf, uint len)
+	internal unsafe static uint StreamWriteAt(bXMLFileStream* f, ulong pos, void* buf, uint len)
 	{
 		int high = (int)(pos >> 32);
 		uint done = 0u;
@@ -64,7 +64,7 @@ internal partial class Module1
 	{
 		char* digits = stackalloc char[12];
 		_itow_s(value, digits, 12u, 10);
-		ow(f, digits);
+		TextConcat(f, digits);
 	}
 
 	/// <summary>
@@ -78,7 +78,7 @@ internal partial class Module1
 		bool whole = true;
 		for (sbyte* digit = digits; *digit != 0; digit++)
 		{
-			ow(f, (char)*digit);
+			TextConcat(f, (char)*digit);
 			whole = whole && (*digit == '-' || (*digit >= '0' && *digit <= '9'));
 		}
 		if (whole)
@@ -98,7 +98,7 @@ internal partial class Module1
 		{
 			if (index > 0 && DataType(data) != 0)
 			{
-				ow(f, ' ');
+				TextConcat(f, ' ');
 			}
 			switch (DataType(data))
 			{
@@ -118,7 +118,7 @@ internal partial class Module1
 				}
 				else
 				{
-					ow(f, item);
+					TextConcat(f, item);
 				}
 				break;
 			case 1:
@@ -200,7 +200,7 @@ internal partial class Module1
 	{
 		bXMLDoc* doc = FileGetDoc(f);
 		bXMLFileStream* stream = (bXMLFileStream*)((byte*)f + 24);
-		if (doc == null || oa(stream, 0) == 0)
+		if (doc == null || StreamOpen(stream, 0) == 0)
 		{
 			return 0;
 		}
@@ -235,7 +235,7 @@ internal partial class Module1
 	{
 		bXMLDoc* doc = FileGetDoc(f);
 		bXMLFileStream* stream = (bXMLFileStream*)((byte*)f + 24);
-		if (doc == null || oa(stream, 0) == 0)
+		if (doc == null || StreamOpen(stream, 0) == 0)
 		{
 			return 0;
 		}
@@ -253,9 +253,9 @@ internal partial class Module1
 		{
 			RecordWrite(record, (bXMLElement*)root, (bXMLTagArray*)((byte*)f + 8));
 		}
-		og(stream, 0uL, BufferAt((bXMLBuffer*)record, 0u), (uint)(*(long*)((byte*)record + 16)));
+		StreamWriteAt(stream, 0uL, BufferAt((bXMLBuffer*)record, 0u), (uint)(*(long*)((byte*)record + 16)));
 		StreamClose(stream);
-		ix(record);
+		ChunkDestroy(record);
 		return 1;
 	}
 
@@ -328,7 +328,7 @@ internal partial class Module1
 	/// DictionaryAdd, so that its tags translate to this document's, and its root replaces the
 	/// document's. Returns 0, leaving the document as it was, for any other or damaged file.
 	/// </summary>
-	internal unsafe static int lp(bXMLDoc* f, bXMLFileStream* stream)
+	internal unsafe static int DocReadBinary(bXMLDoc* f, bXMLFileStream* stream)
 	{
 		int result = 0;
 		uint size = GetFileSize(StreamHandle(stream), null);
@@ -360,7 +360,7 @@ internal partial class Module1
 			uint root = (uint)(*(int*)((byte*)f + 4));
 			if (root != 0)
 			{
-				lx((bXMLElement*)root);
+				ElementDestroy((bXMLElement*)root);
 				delete((void*)root);
 			}
 			*(int*)((byte*)f + 4) = (start < size) ? (int)ElementRead(bytes + start, tags) : 0;

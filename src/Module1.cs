@@ -280,9 +280,9 @@ internal partial class Module1
 	internal unsafe static int TagArrayAddUnique(bXMLTagArray* f, int tag)
 	{
 		int added = 0;
-		if (ib(f, tag) < 0)
+		if (TagArrayFind(f, tag) < 0)
 		{
-			ic(f, tag);
+			TagArrayAdd(f, tag);
 			added = 1;
 		}
 		return added;
@@ -295,7 +295,7 @@ internal partial class Module1
 	{
 		if (0u != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, 0u);
+			BufferResize((bXMLBuffer*)f, 0u);
 		}
 		*(int*)((byte*)f + 8) = 0;
 	}
@@ -314,7 +314,7 @@ internal partial class Module1
 		*(int*)((byte*)f + 4) = 0;
 		if (size != 0)
 		{
-			it(f, size);
+			BufferResize(f, size);
 		}
 		return f;
 	}
@@ -378,9 +378,9 @@ internal partial class Module1
 			ulong length = (ulong)(*(long*)((byte*)f + 16));
 			if (BufferSize((bXMLBuffer*)f) > length)
 			{
-				it((bXMLBuffer*)f, (uint)length);
+				BufferResize((bXMLBuffer*)f, (uint)length);
 			}
-			iu((bXMLBuffer*)f, 6);
+			BufferCompress((bXMLBuffer*)f, 6);
 		}
 		*(int*)((byte*)f + 8) = 1;
 	}
@@ -391,7 +391,7 @@ internal partial class Module1
 		// logical length, which keeps offset 16 equal to the real data size for a later compress.
 		if (*(int*)((byte*)f + 8) != 0)
 		{
-			iv((bXMLBuffer*)f);
+			BufferUncompress((bXMLBuffer*)f);
 			*(ulong*)((byte*)f + 16) = BufferSize((bXMLBuffer*)f);
 		}
 		*(int*)((byte*)f + 8) = 0;
@@ -420,7 +420,7 @@ internal partial class Module1
 	/// with 60 items the step is 100, so asking for 61 gives (61/100+1)*100 = 100 slots, which is
 	/// 400 bytes. A count of 0 releases the buffer.
 	/// </summary>
-	internal unsafe static void ElementArraySetCount(g* f, int count)
+	internal unsafe static void ElementArraySetCount(bXMLElementArray* f, int count)
 	{
 		int step = 1;
 		int current = *(int*)((byte*)f + 8);
@@ -462,7 +462,7 @@ internal partial class Module1
 		uint bytes = (uint)(capacity << 2);
 		if (bytes != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, bytes);
+			BufferResize((bXMLBuffer*)f, bytes);
 		}
 		*(int*)((byte*)f + 8) = count;
 	}
@@ -471,7 +471,7 @@ internal partial class Module1
 	/// Uses the same stepped growth as ElementArraySetCount. Capacity is 4 bytes per slot, and the
 	/// step depends on the count before the change.
 	/// </summary>
-	internal unsafe static void AttribArraySetCount(h* f, int count)
+	internal unsafe static void AttribArraySetCount(bXMLAttribArray* f, int count)
 	{
 		int step = 1;
 		int current = *(int*)((byte*)f + 8);
@@ -510,7 +510,7 @@ internal partial class Module1
 		uint bytes = (uint)(capacity << 2);
 		if (bytes != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, bytes);
+			BufferResize((bXMLBuffer*)f, bytes);
 		}
 		*(int*)((byte*)f + 8) = count;
 	}
@@ -619,7 +619,7 @@ internal partial class Module1
 		switch (type)
 		{
 		case 0:
-			ko(f, (char*)(*(int*)((byte*)other + 4)), 0);
+			DataSetText(f, (char*)(*(int*)((byte*)other + 4)), 0);
 			break;
 		case 1:
 		{
@@ -648,10 +648,10 @@ internal partial class Module1
 			break;
 		}
 		case 4:
-			kr(f, *(int*)((byte*)other + 4), *(int*)((byte*)other + 8));
+			DataSetRealArray(f, *(int*)((byte*)other + 4), *(int*)((byte*)other + 8));
 			break;
 		case 5:
-			ks(f, *(int*)((byte*)other + 4), *(int*)((byte*)other + 8));
+			DataSetIntArray(f, *(int*)((byte*)other + 4), *(int*)((byte*)other + 8));
 			break;
 		}
 		return f;
@@ -772,13 +772,13 @@ internal partial class Module1
 	{
 		if (*(int*)((byte*)f + 24) != 0)
 		{
-			iv((bXMLBuffer*)((byte*)f + 16));
+			BufferUncompress((bXMLBuffer*)((byte*)f + 16));
 			*(int*)((byte*)f + 24) = 0;
 		}
 		int index = DictionaryFind(f, word);
 		if (index < 0)
 		{
-			index = le(f, word);
+			index = DictionaryAppend(f, word);
 		}
 		return index;
 	}
@@ -791,7 +791,7 @@ internal partial class Module1
 	internal unsafe static void HeaderSet(bXMLHeader* f, double version, char* encoding)
 	{
 		DataSetFloat((bXMLData*)f, version);
-		ko((bXMLData*)((byte*)f + 12), encoding, 0);
+		DataSetText((bXMLData*)((byte*)f + 12), encoding, 0);
 	}
 
 	/// <summary>
@@ -804,7 +804,7 @@ internal partial class Module1
 		uint root = (uint)(*(int*)((byte*)f + 4));
 		if (root != 0)
 		{
-			rootSize = mm((bXMLElement*)root) + 32;
+			rootSize = ElementExtraSize((bXMLElement*)root) + 32;
 		}
 		return DictionarySize((bXMLDictionary*)((byte*)f + 8)) + rootSize;
 	}
@@ -813,7 +813,7 @@ internal partial class Module1
 	/// Items are freed from last to first. Each slot is nulled after delete, so a repeated clear
 	/// skips it. The slot storage is then released.
 	/// </summary>
-	internal unsafe static void ElementArrayClear(g* f)
+	internal unsafe static void ElementArrayClear(bXMLElementArray* f)
 	{
 		int index = *(int*)((byte*)f + 8) - 1;
 		while (index >= 0)
@@ -825,65 +825,65 @@ internal partial class Module1
 				if (item != 0)
 				{
 					bXMLElement* element = (bXMLElement*)item;
-					lx(element);
+					ElementDestroy(element);
 					delete(element);
 					*(int*)slot = 0;
 				}
 			}
 			else
 			{
-				bb = 0;
+				unreachableElement = 0;
 			}
 			index--;
 		}
 		if (0u != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, 0u);
+			BufferResize((bXMLBuffer*)f, 0u);
 		}
 		*(int*)((byte*)f + 8) = 0;
 	}
 
 	internal unsafe static bXMLAttrib* ElementAddTextAttrib(bXMLElement* f, int name, char* data)
 	{
-		bXMLAttrib* attrib = md(f, name, 0, 0);
-		ko((bXMLData*)((byte*)attrib + 4), data, 0);
+		bXMLAttrib* attrib = ElementAddAttrib(f, name, 0, 0);
+		DataSetText((bXMLData*)((byte*)attrib + 4), data, 0);
 		return attrib;
 	}
 
 	internal unsafe static bXMLAttrib* ElementAddIntAttrib(bXMLElement* f, int name, int data)
 	{
-		bXMLAttrib* attrib = md(f, name, 0, 0);
+		bXMLAttrib* attrib = ElementAddAttrib(f, name, 0, 0);
 		DataSetInt((bXMLData*)((byte*)attrib + 4), data);
 		return attrib;
 	}
 
 	internal unsafe static bXMLAttrib* ElementAddFloatAttrib(bXMLElement* f, int name, double data)
 	{
-		bXMLAttrib* attrib = md(f, name, 0, 0);
+		bXMLAttrib* attrib = ElementAddAttrib(f, name, 0, 0);
 		DataSetFloat((bXMLData*)((byte*)attrib + 4), data);
 		return attrib;
 	}
 
 	internal unsafe static bXMLAttrib* ElementAddIndexAttrib(bXMLElement* f, int name, int data)
 	{
-		bXMLAttrib* attrib = md(f, name, 0, 0);
+		bXMLAttrib* attrib = ElementAddAttrib(f, name, 0, 0);
 		DataSetIndex((bXMLData*)((byte*)attrib + 4), data);
 		return attrib;
 	}
 
 	/// <summary>
-	/// On the first increment from zero, mo is called with 1 before the counter changes.
+	/// On the first increment from zero, ElementExpand is called with 1 before the counter changes.
 	/// </summary>
 	internal unsafe static void ElementIncrement(bXMLElement* f)
 	{
 		if (*(int*)f == 0)
 		{
-			mo(f, 1);
+			ElementExpand(f, 1);
 		}
 		*(int*)f = *(int*)f + 1;
 	}
 
-	internal unsafe static void AttribArrayClear(h* f)
+	internal unsafe static void AttribArrayClear(bXMLAttribArray* f)
 	{
 		int index = *(int*)((byte*)f + 8) - 1;
 		while (index >= 0)
@@ -902,13 +902,13 @@ internal partial class Module1
 			}
 			else
 			{
-				ba = 0;
+				unreachableAttrib = 0;
 			}
 			index--;
 		}
 		if (0u != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, 0u);
+			BufferResize((bXMLBuffer*)f, 0u);
 		}
 		*(int*)((byte*)f + 8) = 0;
 	}
@@ -969,7 +969,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					doc = ln(memory, 0, 0);
+					doc = DocInit(memory, 0, 0);
 				}
 				constructed = true;
 			}
@@ -983,9 +983,9 @@ internal partial class Module1
 			*(int*)((byte*)f + 96) = (int)doc;
 		}
 		bXMLFileStream* stream = (bXMLFileStream*)((byte*)f + 24);
-		if (oa(stream, 1) != 0)
+		if (StreamOpen(stream, 1) != 0)
 		{
-			result = lp((bXMLDoc*)(*(int*)((byte*)f + 96)), stream);
+			result = DocReadBinary((bXMLDoc*)(*(int*)((byte*)f + 96)), stream);
 			StreamClose(stream);
 		}
 		return result;
@@ -1003,7 +1003,7 @@ internal partial class Module1
 			if (current != 0 && current != (uint)doc)
 			{
 				bXMLDoc* old = (bXMLDoc*)current;
-				lo(old);
+				DocDestroy(old);
 				delete(old);
 			}
 		}
@@ -1016,7 +1016,7 @@ internal partial class Module1
 		return (bXMLDoc*)(*(int*)((byte*)f + 96));
 	}
 
-	internal unsafe static void ChunkArrayClear(al* f)
+	internal unsafe static void ChunkArrayClear(bXMLChunkArray* f)
 	{
 		int index = *(int*)((byte*)f + 8) - 1;
 		while (index >= 0)
@@ -1028,20 +1028,20 @@ internal partial class Module1
 				if (item != 0)
 				{
 					bXMLChunk* chunk = (bXMLChunk*)item;
-					ix(chunk);
+					ChunkDestroy(chunk);
 					delete(chunk);
 					*(int*)slot = 0;
 				}
 			}
 			else
 			{
-				gk = 0;
+				unreachableChunk = 0;
 			}
 			index--;
 		}
 		if (0u != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, 0u);
+			BufferResize((bXMLBuffer*)f, 0u);
 		}
 		*(int*)((byte*)f + 8) = 0;
 	}
@@ -1049,7 +1049,7 @@ internal partial class Module1
 	/// <summary>
 	/// Uses the same stepped growth as ElementArraySetCount, with a 4-byte pointer per slot.
 	/// </summary>
-	internal unsafe static void ChunkArraySetCount(al* f, int count)
+	internal unsafe static void ChunkArraySetCount(bXMLChunkArray* f, int count)
 	{
 		int step = 1;
 		int current = *(int*)((byte*)f + 8);
@@ -1088,7 +1088,7 @@ internal partial class Module1
 		uint bytes = (uint)(capacity << 2);
 		if (bytes != BufferSize((bXMLBuffer*)f))
 		{
-			it((bXMLBuffer*)f, bytes);
+			BufferResize((bXMLBuffer*)f, bytes);
 		}
 		*(int*)((byte*)f + 8) = count;
 	}
@@ -1099,7 +1099,7 @@ internal partial class Module1
 		uint chunk = (uint)(*(int*)((byte*)f + 12));
 		if (chunk != 0)
 		{
-			result = jn((bXMLChunk*)chunk, (ulong)(*(long*)((byte*)f + 16)));
+			result = ChunkChildCount((bXMLChunk*)chunk, (ulong)(*(long*)((byte*)f + 16)));
 		}
 		return result;
 	}
@@ -1227,7 +1227,7 @@ internal partial class Module1
 		bXMLBuffer* refs = (bXMLBuffer*)((byte*)f + 24);
 		if (bytes != BufferSize(refs))
 		{
-			it(refs, bytes);
+			BufferResize(refs, bytes);
 		}
 		bXMLRef* item = (bXMLRef*)BufferAt(refs, (uint)(index * 16));
 		*(int*)item = name;
@@ -1245,7 +1245,7 @@ internal partial class Module1
 		bXMLRef* item = NavFindRef(f, name, id, *(int*)((byte*)nav + 36));
 		if (item != null)
 		{
-			nm(f, (ulong)(*(long*)((byte*)item + 8)), nav);
+			NavMoveTo(f, (ulong)(*(long*)((byte*)item + 8)), nav);
 			result = 1;
 		}
 		return result;
@@ -1276,11 +1276,11 @@ internal partial class Module1
 				result = 1;
 				break;
 			}
-			int* tag = ia(path, index);
-			ulong pos = jp((bXMLChunk*)(*(int*)((byte*)nav + 12)), *tag, (ulong)(*(long*)((byte*)nav + 16)));
+			int* tag = TagArrayAt(path, index);
+			ulong pos = ChunkChildByTag((bXMLChunk*)(*(int*)((byte*)nav + 12)), *tag, (ulong)(*(long*)((byte*)nav + 16)));
 			if (pos != 0)
 			{
-				nm(nav, pos, nav);
+				NavMoveTo(nav, pos, nav);
 			}
 			else
 			{
@@ -1310,11 +1310,11 @@ internal partial class Module1
 		}
 		else
 		{
-			pos = jo((bXMLChunk*)(*(int*)((byte*)f + 12)), which, (ulong)(*(long*)((byte*)f + 16)));
+			pos = ChunkChild((bXMLChunk*)(*(int*)((byte*)f + 12)), which, (ulong)(*(long*)((byte*)f + 16)));
 		}
 		if (pos != 0)
 		{
-			nm(f, pos, nav);
+			NavMoveTo(f, pos, nav);
 			result = 1;
 		}
 		return result;
@@ -1409,12 +1409,12 @@ internal partial class Module1
 		*(long*)((byte*)f + 48) = 0L;
 		if (BufferSize(buffer) != 65536u)
 		{
-			it(buffer, 65536u);
+			BufferResize(buffer, 65536u);
 		}
-		uint read = of(f, (ulong)(*(long*)((byte*)f + 32)), BufferAt(buffer, 0u), 65536u);
+		uint read = StreamReadAt(f, (ulong)(*(long*)((byte*)f + 32)), BufferAt(buffer, 0u), 65536u);
 		if (read < 65536u)
 		{
-			it(buffer, read);
+			BufferResize(buffer, read);
 		}
 	}
 
@@ -1446,7 +1446,7 @@ internal partial class Module1
 			}
 			uint position = (uint)(*(long*)((byte*)f + 48));
 			uint available = BufferSize(buffer) - position;
-			uint copied = io(buffer, target, position, available);
+			uint copied = BufferRead(buffer, target, position, available);
 			total = copied + total;
 			len = len - copied;
 			target = target + copied;
@@ -1454,17 +1454,17 @@ internal partial class Module1
 			*(long*)((byte*)f + 48) = 0L;
 			if (BufferSize(buffer) != 65536u)
 			{
-				it(buffer, 65536u);
+				BufferResize(buffer, 65536u);
 			}
-			uint read = of(f, (ulong)(*(long*)((byte*)f + 32)), BufferAt(buffer, 0u), 65536u);
+			uint read = StreamReadAt(f, (ulong)(*(long*)((byte*)f + 32)), BufferAt(buffer, 0u), 65536u);
 			if (read < 65536u)
 			{
-				it(buffer, read);
+				BufferResize(buffer, read);
 			}
 		}
 		if (len > 0u)
 		{
-			total = io(buffer, target, (uint)(*(long*)((byte*)f + 48)), len) + total;
+			total = BufferRead(buffer, target, (uint)(*(long*)((byte*)f + 48)), len) + total;
 			*(long*)((byte*)f + 48) = *(long*)((byte*)f + 48) + len;
 		}
 		return total;
@@ -1488,16 +1488,16 @@ internal partial class Module1
 			owned = 1;
 			for (int i = 0; i < length; i++)
 			{
-				char* ch = oq(txt, i);
+				char* ch = TextAt(txt, i);
 				bytes[i] = (byte)(*(ushort*)ch);
 			}
 			bytes[length] = 0;
 		}
 		else
 		{
-			bytes = (byte*)ot(txt, 0);
+			bytes = (byte*)TextChars(txt, 0);
 		}
-		og(f, (ulong)(*(long*)((byte*)f + 24)), bytes, charSize * (uint)length);
+		StreamWriteAt(f, (ulong)(*(long*)((byte*)f + 24)), bytes, charSize * (uint)length);
 		if (owned != 0)
 		{
 			delete(bytes);
@@ -1514,11 +1514,11 @@ internal partial class Module1
 		long* position = (long*)((byte*)f + 24);
 		if ((*(int*)((byte*)f + 20) & 1) == 1)
 		{
-			result = of(f, (ulong)(*position), buf, data);
+			result = StreamReadAt(f, (ulong)(*position), buf, data);
 		}
 		else
 		{
-			result = og(f, (ulong)(*position), buf, data);
+			result = StreamWriteAt(f, (ulong)(*position), buf, data);
 		}
 		*(long*)((byte*)f + 32) = *position;
 		*(long*)((byte*)f + 48) = 0L;
@@ -1539,26 +1539,26 @@ internal partial class Module1
 	{
 		if (BufferSize((bXMLBuffer*)f) != 0)
 		{
-			it((bXMLBuffer*)f, 0u);
+			BufferResize((bXMLBuffer*)f, 0u);
 		}
 		*(int*)((byte*)f + 8) = 0;
 	}
 
 	internal unsafe static bXMLText* TextAppend(bXMLText* f, [MarshalAs(UnmanagedType.U2)] char other)
 	{
-		ow(f, other);
+		TextConcat(f, other);
 		return f;
 	}
 
 	internal unsafe static bXMLText* TextAppend(bXMLText* f, char* other)
 	{
-		ow(f, other);
+		TextConcat(f, other);
 		return f;
 	}
 
 	internal unsafe static bXMLText* TextAssign(bXMLText* f, char* other)
 	{
-		oy(f, other);
+		TextSet(f, other);
 		return f;
 	}
 
@@ -1633,7 +1633,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// A quote (34) is looked for first at the start, which needs at least 2 characters, and only
-	/// then at the end. pe is called with 1 and 1 when either is found. Returns 1 in that case.
+	/// then at the end. TextTrim is called with 1 and 1 when either is found. Returns 1 in that case.
 	/// </summary>
 	internal unsafe static int TextUnquote(bXMLText* f)
 	{
@@ -1649,7 +1649,7 @@ internal partial class Module1
 			}
 			else
 			{
-				gl = '\0';
+				unreachableChar = '\0';
 			}
 		}
 		if (!quoted)
@@ -1666,12 +1666,12 @@ internal partial class Module1
 			}
 			else
 			{
-				gl = '\0';
+				unreachableChar = '\0';
 			}
 		}
 		if (quoted)
 		{
-			pe(f, 1, 1);
+			TextTrim(f, 1, 1);
 			result = 1;
 		}
 		return result;
@@ -1736,13 +1736,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return px() && !hh || py() && !hj && __native_startup_state == __enative_startup_state.__uninitialized;
+		return HasPerProcess() && !perProcessInitialized || HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitialized()
 	{
-		return hi;
+		return moduleInitialized;
 	}
 
 	internal static void ResetDomainInitialized()
@@ -1783,15 +1783,15 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* handle)
 	{
-		HandleSetTarget((aq*)handle, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		qb();
+		HandleSetTarget((gcroot*)handle, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetUpDefaultDomain();
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static void InitializeUninitializer(b.LanguageSupport* handle)
 	{
-		HandleSetTarget((aq*)handle, "The C++ module failed to load during registration for the unload events.\n");
+		HandleSetTarget((gcroot*)handle, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(DomainUnload));
 	}
 
@@ -1805,14 +1805,14 @@ internal partial class Module1
 	internal unsafe static int UninitializeDefaultDomain(void* cookie)
 	{
 		_exit_callback();
-		hh = false;
-		if (hn)
+		perProcessInitialized = false;
+		if (nativeStartedByModule)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			hn = false;
+			nativeStartedByModule = false;
 		}
-		hj = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -1825,11 +1825,11 @@ internal partial class Module1
 		// The last domain to leave also runs the process-level teardown.
 		if (domainInitialized != 0 && Interlocked.Exchange(ref domainUninitialized, 1) == 0)
 		{
-			bool lastDomain = Interlocked.Decrement(ref hk) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
 			if (lastDomain)
 			{
-				qs();
+				UninitializeProcess();
 			}
 		}
 	}
@@ -1841,11 +1841,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool lastDomain = Interlocked.Decrement(ref hk) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
 			if (lastDomain)
 			{
-				qs();
+				UninitializeProcess();
 			}
 		}
 		catch (Exception nestedException)
@@ -1861,14 +1861,14 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static b.LanguageSupport* LanguageSupportCreate(b.LanguageSupport* handle)
 	{
-		HandleCreate((aq*)handle);
+		HandleCreate((gcroot*)handle);
 		return handle;
 	}
 
 	[SecurityCritical]
 	internal unsafe static void LanguageSupportDestroy(b.LanguageSupport* handle)
 	{
-		HandleFree((aq*)handle);
+		HandleFree((gcroot*)handle);
 	}
 
 	/// <summary>
@@ -1886,17 +1886,17 @@ internal partial class Module1
 		{
 			// The stored text becomes the message of the load exception if the steps after it
 			// fail. Each stage replaces it with its own text.
-			HandleSetTarget((aq*)handle, "The C++ module failed to load.\n");
+			HandleSetTarget((gcroot*)handle, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref hk);
+				Interlocked.Increment(ref domainCount);
 				counted = true;
 			}
-			qp(handle);
+			RunStartupStages(handle);
 		}
 		catch (Exception innerException)
 		{
@@ -1905,7 +1905,7 @@ internal partial class Module1
 				Cleanup(handle, innerException);
 			}
 			// The message is read back from the handle, so it names the last stage that set it.
-			ThrowModuleLoadException(HandleGetTarget((aq*)handle), innerException);
+			ThrowModuleLoadException(HandleGetTarget((gcroot*)handle), innerException);
 		}
 		catch
 		{
@@ -1913,7 +1913,7 @@ internal partial class Module1
 			{
 				Cleanup(handle, null);
 			}
-			ThrowModuleLoadException(HandleGetTarget((aq*)handle), null);
+			ThrowModuleLoadException(HandleGetTarget((gcroot*)handle), null);
 		}
 	}
 
@@ -1922,7 +1922,7 @@ internal partial class Module1
 	/// </summary>
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal unsafe static aq* HandleCreate(aq* f)
+	internal unsafe static gcroot* HandleCreate(gcroot* f)
 	{
 		IntPtr value = (IntPtr)GCHandle.Alloc(null);
 		*(int*)f = (int)value.ToPointer();
@@ -1931,7 +1931,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void HandleFree(aq* f)
+	internal unsafe static void HandleFree(gcroot* f)
 	{
 		IntPtr intPtr = new IntPtr(*(int*)f);
 		GCHandle gCHandle = (GCHandle)intPtr;
@@ -1941,7 +1941,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static aq* HandleSetTarget(aq* f, string value)
+	internal unsafe static gcroot* HandleSetTarget(gcroot* f, string value)
 	{
 		IntPtr intPtr = new IntPtr(*(int*)f);
 		GCHandle gCHandle = (GCHandle)intPtr;
@@ -1950,7 +1950,7 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static string HandleGetTarget(aq* f)
+	internal unsafe static string HandleGetTarget(gcroot* f)
 	{
 		IntPtr intPtr = new IntPtr(*(int*)f);
 		GCHandle gCHandle = (GCHandle)intPtr;
@@ -1975,7 +1975,7 @@ internal partial class Module1
 	internal unsafe static void SetDomainHandle(object value)
 	{
 		domainHandle = null;
-		re(value);
+		AllocDomainHandle(value);
 	}
 
 	[DebuggerStepThrough]
@@ -1983,12 +1983,12 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasDomainHandle()
 	{
-		return rf() != null;
+		return GetDomainHandleTarget() != null;
 	}
 
 	/// <summary>
 	/// The first reference creates the domain handle and restarts the count from zero. The last
-	/// release, through rg, drops it.
+	/// release, through FreeDomainHandle, drops it.
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerStepThrough]
@@ -2009,7 +2009,7 @@ internal partial class Module1
 		domainRefCount = domainRefCount - 1;
 		if (domainRefCount == 0)
 		{
-			rg();
+			FreeDomainHandle();
 		}
 	}
 
@@ -2043,9 +2043,9 @@ internal partial class Module1
 		if (AcquireDomain() == expected)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			hs = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			ht = hs;
-			hr = 32u;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;

@@ -50,7 +50,7 @@ public struct bXMLTagArray
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
 [NativeCppClass]
-public struct g
+public struct bXMLElementArray
 {
 }
 
@@ -59,7 +59,7 @@ public struct g
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
 [NativeCppClass]
-public struct h
+public struct bXMLAttribArray
 {
 }
 
@@ -68,7 +68,7 @@ public struct h
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
 [NativeCppClass]
-public struct al
+public struct bXMLChunkArray
 {
 }
 
@@ -119,7 +119,7 @@ public struct bXMLHeader
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 [NativeCppClass]
-public struct aq
+public struct gcroot
 {
 }
 

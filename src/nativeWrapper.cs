@@ -21,12 +21,12 @@ internal static unsafe class nativeWrapper
 
     internal static bXMLDoc* bXMLDoc_ctor(bXMLDoc* doc, int root, int ignoreCase)
     {
-        return Module1.ln(doc, root, ignoreCase);
+        return Module1.DocInit(doc, root, ignoreCase);
     }
 
     internal static void bXMLDoc_dtor(bXMLDoc* doc)
     {
-        Module1.lo(doc);
+        Module1.DocDestroy(doc);
     }
 
     internal static ulong bXMLDoc_GetBufferSize(bXMLDoc* doc)
@@ -97,7 +97,7 @@ internal static unsafe class nativeWrapper
     /// </summary>
     internal static void bXMLElement_AddChild(int children, bXMLElement* child, int pos)
     {
-        Module1.ElementArrayInsert((g*)(uint)children, child, pos);
+        Module1.ElementArrayInsert((bXMLElementArray*)(uint)children, child, pos);
     }
 
     internal static int bXMLElement_GetNumChildren(bXMLElement* element)
@@ -157,12 +157,12 @@ internal static unsafe class nativeWrapper
 
     internal static void bXMLData_Set(bXMLData* data, char* text, int len)
     {
-        Module1.ko(data, text, len);
+        Module1.DataSetText(data, text, len);
     }
 
     internal static void bXMLData_SetText(bXMLData* data, char* text, int len)
     {
-        Module1.ko(data, text, len);
+        Module1.DataSetText(data, text, len);
     }
 
     internal static void bXMLData_Set(bXMLData* data, int value)
@@ -182,12 +182,12 @@ internal static unsafe class nativeWrapper
 
     internal static void bXMLData_SetArray(bXMLData* data, double* values, int count)
     {
-        Module1.kr(data, (nint)values, count);
+        Module1.DataSetRealArray(data, (nint)values, count);
     }
 
     internal static void bXMLData_SetArray(bXMLData* data, int* values, int count)
     {
-        Module1.ks(data, (nint)values, count);
+        Module1.DataSetIntArray(data, (nint)values, count);
     }
 
     internal static int bXMLData_GetCount(bXMLData* data)

@@ -19,40 +19,40 @@ namespace System.Runtime.CompilerServices
 internal partial class Module1
 {
 	/// <summary>
-	/// Set by the default domain's set-up (qb); cleared by UninitializeDefaultDomain.
+	/// Set by the default domain's set-up (SetUpDefaultDomain); cleared by UninitializeDefaultDomain.
 	/// </summary>
-	internal static bool hh;
+	internal static bool perProcessInitialized;
 
 	/// <summary>
-	/// Set once qp has run every stage.
+	/// Set once RunStartupStages has run every stage.
 	/// </summary>
-	internal static bool hi;
+	internal static bool moduleInitialized;
 
 	/// <summary>
 	/// Set when the module's native part has been set up; cleared by UninitializeDefaultDomain.
 	/// </summary>
-	internal static bool hj;
+	internal static bool nativeInitialized;
 
 	/// <summary>
 	/// The domains the module is loaded in.
 	/// </summary>
-	internal static int hk;
+	internal static int domainCount;
 
 	/// <summary>
 	/// Set when the module started the C runtime itself and must end it with _cexit. On this host
 	/// the process has started it.
 	/// </summary>
-	internal static bool hn;
+	internal static bool nativeStartedByModule;
 
 	/// <summary>
 	/// The process exit list: its capacity, and its start and end, encoded. The list holds
 	/// delegate*&lt;void&gt; entries; Mono 6.8 cannot compile a method that names a pointer to them.
 	/// </summary>
-	internal static uint hr;
+	internal static uint __exit_list_size;
 
-	internal unsafe static void* hs;
+	internal unsafe static void* __onexitbegin_m;
 
-	internal unsafe static void* ht;
+	internal unsafe static void* __onexitend_m;
 
 	/// <summary>
 	/// Why a native loader last entered the module; uint.MaxValue while none has.
@@ -85,7 +85,7 @@ internal partial class Module1
 	/// <summary>
 	/// Whether the module runs in the process's default domain.
 	/// </summary>
-	internal static bool px()
+	internal static bool HasPerProcess()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
@@ -93,7 +93,7 @@ internal partial class Module1
 	/// <summary>
 	/// Whether the native part is left to this start-up: no native loader has entered the module.
 	/// </summary>
-	internal static bool py()
+	internal static bool HasNative()
 	{
 		return __native_dllmain_reason == uint.MaxValue;
 	}
@@ -101,19 +101,19 @@ internal partial class Module1
 	/// <summary>
 	/// The default domain's set-up: the process exit list.
 	/// </summary>
-	internal static void qb()
+	internal static void SetUpDefaultDomain()
 	{
 		_initatexit_m();
-		hh = true;
-		hj = true;
+		perProcessInitialized = true;
+		nativeInitialized = true;
 	}
 
 	/// <summary>
 	/// The start-up stages, each under the text its failure is reported with.
 	/// </summary>
-	internal unsafe static void qp(b.LanguageSupport* handle)
+	internal unsafe static void RunStartupStages(b.LanguageSupport* handle)
 	{
-		isDefaultDomain = px();
+		isDefaultDomain = HasPerProcess();
 		if (NeedsInitialization())
 		{
 			processInitState = b.Progress.State.Started;
@@ -121,36 +121,37 @@ internal partial class Module1
 			processInitState = b.Progress.State.Completed;
 		}
 		domainInitState = b.Progress.State.Started;
-		HandleSetTarget((aq*)handle, "The C++ module failed to load during appdomain initialization.\n");
+		HandleSetTarget((gcroot*)handle, "The C++ module failed to load during appdomain initialization.\n");
 		_initatexit_app_domain();
 		domainInitialized = 1;
 		domainInitState = b.Progress.State.Completed;
 		InitializeUninitializer(handle);
-		hi = true;
+		moduleInitialized = true;
 	}
 
 	/// <summary>
 	/// The process's tear-down, run by the last domain to unload.
 	/// </summary>
-	internal unsafe static void qs()
+	internal unsafe static void UninitializeProcess()
 	{
 		UninitializeDefaultDomain(null);
 	}
 
 	/// <summary>
-	/// Keeps value as the domain handle; rf gives it back and rg lets it go.
+	/// Keeps value as the domain handle; GetDomainHandleTarget gives it back and FreeDomainHandle
+	/// lets it go.
 	/// </summary>
-	internal unsafe static void re(object value)
+	internal unsafe static void AllocDomainHandle(object value)
 	{
 		domainHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal unsafe static object rf()
+	internal unsafe static object GetDomainHandleTarget()
 	{
 		return (domainHandle != null) ? GCHandle.FromIntPtr(new IntPtr(domainHandle)).Target : null;
 	}
 
-	internal unsafe static void rg()
+	internal unsafe static void FreeDomainHandle()
 	{
 		if (domainHandle != null)
 		{
@@ -169,7 +170,7 @@ internal partial class Module1
 
 	internal unsafe static void _exit_callback()
 	{
-		ExitListRun(ref hs, ref ht);
+		ExitListRun(ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	/// <summary>

@@ -128,19 +128,19 @@ public unsafe class CompressionTests
             Assert.Equal(0, Module1.NavGotoChild(nav, 5, copy));
             // A child cache holding only the first child's position is not used for the fifth.
             bXMLBuffer* cache = (bXMLBuffer*)((byte*)nav + 44);
-            Module1.it(cache, 8u);
-            *(ulong*)Module1.BufferAt(cache, 0u) = Module1.jo((bXMLChunk*)(*(int*)((byte*)nav + 12)), 0, 0uL);
+            Module1.BufferResize(cache, 8u);
+            *(ulong*)Module1.BufferAt(cache, 0u) = Module1.ChunkChild((bXMLChunk*)(*(int*)((byte*)nav + 12)), 0, 0uL);
             Assert.Equal(1, Module1.NavGotoChild(nav, 4, copy));
-            Assert.Equal(Module1.jo((bXMLChunk*)(*(int*)((byte*)nav + 12)), 4, 0uL), *(ulong*)((byte*)copy + 16));
+            Assert.Equal(Module1.ChunkChild((bXMLChunk*)(*(int*)((byte*)nav + 12)), 4, 0uL), *(ulong*)((byte*)copy + 16));
             Module1.BufferFree(cache);
 
             byte* path = stackalloc byte[12];
             Module1.BlockClear(path, 12);
-            Module1.ic((bXMLTagArray*)path, wrapper.Tag(Item));
-            Module1.ic((bXMLTagArray*)path, wrapper.Tag(Value));
+            Module1.TagArrayAdd((bXMLTagArray*)path, wrapper.Tag(Item));
+            Module1.TagArrayAdd((bXMLTagArray*)path, wrapper.Tag(Value));
             Assert.Equal(1, Module1.NavGotoPath(nav, (bXMLTagArray*)path, copy));
             Assert.Equal(0, Module1.NavChildCount(copy));
-            Module1.ic((bXMLTagArray*)path, wrapper.Tag(Value));
+            Module1.TagArrayAdd((bXMLTagArray*)path, wrapper.Tag(Value));
             Assert.Equal(0, Module1.NavGotoPath(nav, (bXMLTagArray*)path, copy));
 
             bXMLNav.Assign(copy, nav);
@@ -189,10 +189,10 @@ public unsafe class CompressionTests
         byte[] back = new byte[5000];
         fixed (byte* data = back)
         {
-            Module1.io((bXMLBuffer*)chunk, data, 0u, 6000u);
+            Module1.BufferRead((bXMLBuffer*)chunk, data, 0u, 6000u);
         }
         Assert.Equal(bytes, back);
-        Module1.ix((bXMLChunk*)chunk);
+        Module1.ChunkDestroy((bXMLChunk*)chunk);
     }
 
     [Fact]
@@ -221,7 +221,7 @@ public unsafe class CompressionTests
             Module1.RecordWrite((bXMLChunk*)record, (bXMLElement*)root, null);
             Assert.Equal((long)*(uint*)(Module1.BufferAt((bXMLBuffer*)record, 0u) + 12), *(long*)(record + 16));
             IntPtr copy = (IntPtr)Module1.ElementRead(Module1.BufferAt((bXMLBuffer*)record, 0u), null);
-            Module1.ix((bXMLChunk*)record);
+            Module1.ChunkDestroy((bXMLChunk*)record);
 
             Assert.Equal("text & more", new string((char*)*(int*)((byte*)copy + 12)));
             Assert.Equal(6, wrapper.ChildCount(copy));
@@ -231,7 +231,7 @@ public unsafe class CompressionTests
             Assert.Equal(3, Module1.DataType((bXMLData*)((byte*)Module1.ElementGetAttrib((bXMLElement*)copy, 9) + 4)));
             Assert.Equal(12, Module1.DataGetReal((bXMLData*)((byte*)Module1.ElementGetAttrib((bXMLElement*)copy, 9) + 4), 0));
             Assert.Equal(2, Module1.ElementAttribCount((bXMLElement*)copy));
-            Module1.lx((bXMLElement*)copy);
+            Module1.ElementDestroy((bXMLElement*)copy);
             Module1.delete((void*)copy);
         }
     }
@@ -244,14 +244,14 @@ public unsafe class CompressionTests
             IntPtr root = wrapper.RootElement();
             wrapper.bXMLElement_Compress(root);
             bXMLChunk* chunk = (bXMLChunk*)(uint)(*(int*)((byte*)root + 28));
-            ulong second = Module1.jo(chunk, 1, 0uL);
+            ulong second = Module1.ChunkChild(chunk, 1, 0uL);
             Assert.NotEqual(0uL, second);
-            Assert.Equal(Module1.jo(chunk, 0, 0uL), Module1.jp(chunk, wrapper.Tag(Item), 0uL));
-            Assert.Equal(0uL, Module1.jo(chunk, 2, 0uL));
-            Assert.Equal(0uL, Module1.jo(chunk, -1, 0uL));
-            Assert.Equal(0uL, Module1.jp(chunk, wrapper.Tag(Root), 0uL));
-            Assert.Equal(0uL, Module1.jo(chunk, 1, second));
-            Assert.Equal(1, Module1.jn(chunk, second));
+            Assert.Equal(Module1.ChunkChild(chunk, 0, 0uL), Module1.ChunkChildByTag(chunk, wrapper.Tag(Item), 0uL));
+            Assert.Equal(0uL, Module1.ChunkChild(chunk, 2, 0uL));
+            Assert.Equal(0uL, Module1.ChunkChild(chunk, -1, 0uL));
+            Assert.Equal(0uL, Module1.ChunkChildByTag(chunk, wrapper.Tag(Root), 0uL));
+            Assert.Equal(0uL, Module1.ChunkChild(chunk, 1, second));
+            Assert.Equal(1, Module1.ChunkChildCount(chunk, second));
         }
     }
 }

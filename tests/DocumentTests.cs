@@ -192,16 +192,16 @@ public unsafe class DocumentTests
         Assert.True(double.IsNaN(Module1.DataGetReal((bXMLData*)data, 0)));
         fixed (char* text = "hello")
         {
-            Module1.ko((bXMLData*)data, text, 0);
+            Module1.DataSetText((bXMLData*)data, text, 0);
             Assert.Equal(5, Module1.DataCount((bXMLData*)data));
             Assert.Equal(10uL, Module1.DataExtraSize((bXMLData*)data));
-            Module1.ko((bXMLData*)data, text, 2);
+            Module1.DataSetText((bXMLData*)data, text, 2);
             Assert.Equal(2, Module1.DataCount((bXMLData*)data));
         }
         double* reals = stackalloc double[3];
-        Module1.kr((bXMLData*)data, (nint)reals, 3);
+        Module1.DataSetRealArray((bXMLData*)data, (nint)reals, 3);
         Assert.Equal(24uL, Module1.DataExtraSize((bXMLData*)data));
-        Module1.ks((bXMLData*)data, (nint)reals, 3);
+        Module1.DataSetIntArray((bXMLData*)data, (nint)reals, 3);
         Assert.Equal(12uL, Module1.DataExtraSize((bXMLData*)data));
         Module1.DataSetFloat((bXMLData*)data, 0.1);
         Assert.Equal(1, Module1.DataCount((bXMLData*)data));

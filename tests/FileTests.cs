@@ -264,7 +264,7 @@ public unsafe class FileTests
             nativeWrapper.bXMLFile_SetFilename(opened, name);
         }
         IntPtr stream = (IntPtr)((byte*)opened + 24);
-        Assert.Equal(1, Module1.oa((bXMLFileStream*)stream, 1));
+        Assert.Equal(1, Module1.StreamOpen((bXMLFileStream*)stream, 1));
         uint length = (uint)new FileInfo(file).Length;
         IntPtr into = Marshal.AllocHGlobal((int)length + 100);
         uint read = 0;

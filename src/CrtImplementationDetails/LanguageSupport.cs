@@ -5,7 +5,7 @@ namespace CrtImplementationDetails
 {
     /// <summary>
     /// The start-up handle: a GCHandle to the text of the stage that is running, kept in 4 bytes
-    /// and reached as aq* by Module1.
+    /// and reached as gcroot* by Module1.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
     [NativeCppClass]
