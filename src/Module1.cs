@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b = CrtImplementationDetails;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -13,22 +13,22 @@ internal partial class Module1
 	internal static int domainUninitialized;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static b.Progress.State vtableInitState;
+	internal static Progress.State vtableInitState;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static bool isDefaultDomain;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static b.Progress.State nativeInitState;
+	internal static Progress.State nativeInitState;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static int domainInitialized;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static b.Progress.State processInitState;
+	internal static Progress.State processInitState;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static b.Progress.State domainInitState;
+	internal static Progress.State domainInitState;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -1697,22 +1697,22 @@ internal partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
 	{
-		throw new b.ModuleLoadException(errorMessage);
+		throw new ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
 	{
-		throw new b.ModuleLoadException(errorMessage, innerException);
+		throw new ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterModuleUninitializer(EventHandler handler)
 	{
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	[SecuritySafeCritical]
@@ -1762,26 +1762,26 @@ internal partial class Module1
 
 	internal static void ResetProcessInitState()
 	{
-		processInitState = default(b.Progress.State);
+		processInitState = default(Progress.State);
 	}
 
 	internal static void ResetNativeInitState()
 	{
-		nativeInitState = default(b.Progress.State);
+		nativeInitState = default(Progress.State);
 	}
 
 	internal static void ResetDomainInitState()
 	{
-		domainInitState = default(b.Progress.State);
+		domainInitState = default(Progress.State);
 	}
 
 	internal static void ResetVtableInitState()
 	{
-		vtableInitState = default(b.Progress.State);
+		vtableInitState = default(Progress.State);
 	}
 
 	[SecurityCritical]
-	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* handle)
+	internal unsafe static void InitializeDefaultDomain(LanguageSupport* handle)
 	{
 		HandleSetTarget((gcroot*)handle, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		SetUpDefaultDomain();
@@ -1789,7 +1789,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static void InitializeUninitializer(b.LanguageSupport* handle)
+	internal unsafe static void InitializeUninitializer(LanguageSupport* handle)
 	{
 		HandleSetTarget((gcroot*)handle, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(DomainUnload));
@@ -1837,7 +1837,7 @@ internal partial class Module1
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void Cleanup(b.LanguageSupport* handle, Exception innerException)
+	internal unsafe static void Cleanup(LanguageSupport* handle, Exception innerException)
 	{
 		try
 		{
@@ -1859,14 +1859,14 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static b.LanguageSupport* LanguageSupportCreate(b.LanguageSupport* handle)
+	internal unsafe static LanguageSupport* LanguageSupportCreate(LanguageSupport* handle)
 	{
 		HandleCreate((gcroot*)handle);
 		return handle;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void LanguageSupportDestroy(b.LanguageSupport* handle)
+	internal unsafe static void LanguageSupportDestroy(LanguageSupport* handle)
 	{
 		HandleFree((gcroot*)handle);
 	}
@@ -1878,7 +1878,7 @@ internal partial class Module1
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void LanguageSupportInitialize(b.LanguageSupport* handle)
+	internal unsafe static void LanguageSupportInitialize(LanguageSupport* handle)
 	{
 		bool counted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -2073,7 +2073,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(ThisModule).Module.ModuleHandle;
 	}
 
 	/// <summary>

@@ -2,7 +2,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using b = CrtImplementationDetails;
+using CrtImplementationDetails;
 
 namespace System.Runtime.CompilerServices
 {
@@ -70,7 +70,7 @@ internal partial class Module1
 	[ModuleInitializer]
 	internal unsafe static void ModuleStart()
 	{
-		b.LanguageSupport languageSupport;
+		LanguageSupport languageSupport;
 		LanguageSupportCreate(&languageSupport);
 		try
 		{
@@ -111,20 +111,20 @@ internal partial class Module1
 	/// <summary>
 	/// The start-up stages, each under the text its failure is reported with.
 	/// </summary>
-	internal unsafe static void RunStartupStages(b.LanguageSupport* handle)
+	internal unsafe static void RunStartupStages(LanguageSupport* handle)
 	{
 		isDefaultDomain = HasPerProcess();
 		if (NeedsInitialization())
 		{
-			processInitState = b.Progress.State.Started;
+			processInitState = Progress.State.Started;
 			InitializeDefaultDomain(handle);
-			processInitState = b.Progress.State.Completed;
+			processInitState = Progress.State.Completed;
 		}
-		domainInitState = b.Progress.State.Started;
+		domainInitState = Progress.State.Started;
 		HandleSetTarget((gcroot*)handle, "The C++ module failed to load during appdomain initialization.\n");
 		_initatexit_app_domain();
 		domainInitialized = 1;
-		domainInitState = b.Progress.State.Completed;
+		domainInitState = Progress.State.Completed;
 		InitializeUninitializer(handle);
 		moduleInitialized = true;
 	}
