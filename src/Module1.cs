@@ -1924,8 +1924,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static gcroot* HandleCreate(gcroot* f)
 	{
-		IntPtr value = (IntPtr)GCHandle.Alloc(null);
-		*(int*)f = (int)value.ToPointer();
+		*(int*)f = (int)((IntPtr)GCHandle.Alloc(null)).ToPointer();
 		return f;
 	}
 
@@ -1933,9 +1932,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void HandleFree(gcroot* f)
 	{
-		IntPtr intPtr = new IntPtr(*(int*)f);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		gCHandle.Free();
+		((GCHandle)new IntPtr(*(int*)f)).Free();
 		*(int*)f = 0;
 	}
 
@@ -1943,19 +1940,15 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static gcroot* HandleSetTarget(gcroot* f, string value)
 	{
-		IntPtr intPtr = new IntPtr(*(int*)f);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		gCHandle.Target = value;
+		GCHandle handle = (GCHandle)new IntPtr(*(int*)f);
+		handle.Target = value;
 		return f;
 	}
 
 	[SecuritySafeCritical]
 	internal unsafe static string HandleGetTarget(gcroot* f)
 	{
-		IntPtr intPtr = new IntPtr(*(int*)f);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		object target = gCHandle.Target;
-		return (string)target;
+		return (string)((GCHandle)new IntPtr(*(int*)f)).Target;
 	}
 
 	[SecurityCritical]
@@ -2039,11 +2032,9 @@ internal partial class Module1
 	internal unsafe static int _initatexit_m()
 	{
 		int result = 0;
-		bool expected = true;
-		if (AcquireDomain() == expected)
+		if (AcquireDomain())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_m = EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size = 32u;
 			result = 1;
@@ -2059,11 +2050,9 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool expected = true;
-		if (AcquireDomain() == expected)
+		if (AcquireDomain())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -2084,10 +2073,8 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static delegate*<void*> ResolveMethod(delegate*<void*> methodToken)
 	{
-		ModuleHandle module = GetThisModuleHandle();
-		RuntimeMethodHandle method = module.ResolveMethodHandle((int)(void*)methodToken);
-		IntPtr intPtr = method.GetFunctionPointer();
-		return (delegate*<void*>)intPtr.ToPointer();
+		RuntimeMethodHandle method = GetThisModuleHandle().ResolveMethodHandle((int)methodToken);
+		return (delegate*<void*>)method.GetFunctionPointer().ToPointer();
 	}
 
 }
