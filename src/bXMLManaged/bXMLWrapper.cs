@@ -27,14 +27,12 @@ namespace bXMLManaged
         /// </summary>
         public int Tag(int tag)
         {
-            int* ptr = Tags;
-            return ptr[tag * 1];
+            return Tags[tag];
         }
         int Tag(char* tag)
         {
             // Registers the name in the document dictionary and returns its id.
-            int result = nativeWrapper.addTag(&bXMLDocUnman->dictionary, tag);
-            return result;
+            return nativeWrapper.addTag(&bXMLDocUnman->dictionary, tag);
         }
         /// <summary>
         /// Stores the dictionary id for tag at slot index, so later int-tag calls can use index
@@ -44,10 +42,8 @@ namespace bXMLManaged
         {
             // The native call needs a null-terminated UTF-16 copy of the string. The copy is freed
             // once addTag returns.
-            char* cptr = (char*)(void*)Marshal.StringToHGlobalUni(tag);
-            int result = nativeWrapper.addTag(&bXMLDocUnman->dictionary, cptr);
-            int* ptr = Tags;
-            ptr[index * 1] = result;
+            char* cptr = (char*)Marshal.StringToHGlobalUni(tag);
+            Tags[index] = nativeWrapper.addTag(&bXMLDocUnman->dictionary, cptr);
             Marshal.FreeHGlobal(new IntPtr(cptr));
         }
         /// <summary>
@@ -121,7 +117,7 @@ namespace bXMLManaged
             // Binds the file to this document. DestroyNativeObjects relies on this link to decide
             // who frees the document.
             nativeWrapper.bXMLFile_SetDocument(bXMLFileUnman, bXMLDocUnman, 1);
-            char* fileName_str = (char*)(void*)Marshal.StringToHGlobalUni(fileName);
+            char* fileName_str = (char*)Marshal.StringToHGlobalUni(fileName);
             nativeWrapper.bXMLFile_SetFilename(bXMLFileUnman, fileName_str);
             // Freed straight after SetFilename returns.
             Marshal.FreeHGlobal(new IntPtr(fileName_str));
@@ -219,10 +215,9 @@ namespace bXMLManaged
                 nativeWrapper.delete(Doc);
                 bXMLDocUnman = null;
             }
-            int* ptr = Tags;
-            if(ptr != null)
+            if(Tags != null)
             {
-                nativeWrapper.delete(ptr);
+                nativeWrapper.delete(Tags);
                 Tags = null;
             }
             nativeWrapper.delete(bXMLNavUnman);
@@ -234,10 +229,9 @@ namespace bXMLManaged
         /// </summary>
         public IntPtr AddChildElement(IntPtr Parent, int tag)
         {
-            int* ptr = Tags;
-            tag = ptr[tag * 1];
-            bXMLElement* ptr2 = nativeWrapper.bXMLElement_AddChild((bXMLElement*)(void*)Parent, tag, null);
-            return new IntPtr(ptr2);
+            tag = Tags[tag];
+            bXMLElement* child = nativeWrapper.bXMLElement_AddChild((bXMLElement*)Parent, tag, null);
+            return new IntPtr(child);
         }
         /// <summary>
         /// Creates a root element from a caller tag index and stores it as the document root.
@@ -245,20 +239,19 @@ namespace bXMLManaged
         public IntPtr AddRootElement(int tag)
         {
             // Elements occupy 32 bytes and are constructed in place.
-            bXMLElement* ptr = (bXMLElement*)nativeWrapper.allocMemory(32);
-            bXMLElement* ptr2;
+            bXMLElement* elementMemory = (bXMLElement*)nativeWrapper.allocMemory(32);
+            bXMLElement* root;
             bool constructed = false;
             try
             {
-                if(ptr != null)
+                if(elementMemory != null)
                 {
-                    int* ptr3 = Tags;
-                    tag = ptr3[tag * 1];
-                    ptr2 = nativeWrapper.bXMLElement_ctor(ptr, tag, null, null);
+                    tag = Tags[tag];
+                    root = nativeWrapper.bXMLElement_ctor(elementMemory, tag, null, null);
                 }
                 else
                 {
-                    ptr2 = null;
+                    root = null;
                 }
                 constructed = true;
             }
@@ -266,16 +259,13 @@ namespace bXMLManaged
             {
                 if(!constructed)
                 {
-                    nativeWrapper.delete(ptr);
+                    nativeWrapper.delete(elementMemory);
                 }
             }
-            // ToInt32 throws OverflowException for pointers above int.MaxValue on 64-bit. The root
-            // slot holds only 32 bits.
-            int num = new IntPtr(ptr2).ToInt32();
-            // Writes the new root into the document at byte offset 4. Any previous root is
-            // overwritten, not destroyed.
-            int* ptr4 = (int*)bXMLDocUnman + 1;
-            ptr4[0u] = num;
+            // Writes the new root into the document at byte offset 4, which holds only 32 bits:
+            // ToInt32 throws OverflowException for pointers above int.MaxValue on 64-bit. Any
+            // previous root is overwritten, not destroyed.
+            *((int*)bXMLDocUnman + 1) = new IntPtr(root).ToInt32();
             // Reads the root back from the document rather than returning the local pointer.
             return (IntPtr)(*((int*)bXMLDocUnman + 1));
         }
@@ -285,22 +275,21 @@ namespace bXMLManaged
         /// </summary>
         public IntPtr bXMLElement_SetRootElement(string Name, string Data)
         {
-            bXMLElement* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            char* ptr3 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            ptr = (bXMLElement*)nativeWrapper.allocMemory(32);
-            bXMLElement* ptr5;
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            bXMLElement* elementMemory = (bXMLElement*)nativeWrapper.allocMemory(32);
+            bXMLElement* root;
             bool constructed = false;
             try
             {
-                if(ptr != null)
+                if(elementMemory != null)
                 {
-                    int num = nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2);
-                    ptr5 = nativeWrapper.bXMLElement_ctor(ptr, num, ptr3, null);
+                    int tag = nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str);
+                    root = nativeWrapper.bXMLElement_ctor(elementMemory, tag, data_str, null);
                 }
                 else
                 {
-                    ptr5 = null;
+                    root = null;
                 }
                 constructed = true;
             }
@@ -308,34 +297,31 @@ namespace bXMLManaged
             {
                 if(!constructed)
                 {
-                    nativeWrapper.delete(ptr);
+                    nativeWrapper.delete(elementMemory);
                 }
             }
-            int num2 = new IntPtr(ptr5).ToInt32();
-            int* ptr4 = (int*)bXMLDocUnman + 1;
-            ptr4[0u] = num2;
+            *((int*)bXMLDocUnman + 1) = new IntPtr(root).ToInt32();
             // The strings are freed only after construction, since the constructor reads both.
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr3));
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            Marshal.FreeHGlobal(new IntPtr(data_str));
             return (IntPtr)(*((int*)bXMLDocUnman + 1));
         }
         public IntPtr bXMLElement_SetRootElement(string Name)
         {
-            bXMLElement* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            ptr = (bXMLElement*)nativeWrapper.allocMemory(32);
-            bXMLElement* ptr4;
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* elementMemory = (bXMLElement*)nativeWrapper.allocMemory(32);
+            bXMLElement* root;
             bool constructed = false;
             try
             {
-                if(ptr != null)
+                if(elementMemory != null)
                 {
-                    int num = nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2);
-                    ptr4 = nativeWrapper.bXMLElement_ctor(ptr, num, null, null);
+                    int tag = nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str);
+                    root = nativeWrapper.bXMLElement_ctor(elementMemory, tag, null, null);
                 }
                 else
                 {
-                    ptr4 = null;
+                    root = null;
                 }
                 constructed = true;
             }
@@ -343,13 +329,11 @@ namespace bXMLManaged
             {
                 if(!constructed)
                 {
-                    nativeWrapper.delete(ptr);
+                    nativeWrapper.delete(elementMemory);
                 }
             }
-            int num2 = new IntPtr(ptr4).ToInt32();
-            int* ptr3 = (int*)bXMLDocUnman + 1;
-            ptr3[0u] = num2;
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
+            *((int*)bXMLDocUnman + 1) = new IntPtr(root).ToInt32();
+            Marshal.FreeHGlobal(new IntPtr(name_str));
             return (IntPtr)(*((int*)bXMLDocUnman + 1));
         }
         /// <summary>
@@ -358,21 +342,20 @@ namespace bXMLManaged
         /// </summary>
         public IntPtr bXMLElement_CreateElement(string Name)
         {
-            bXMLElement* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            ptr = (bXMLElement*)nativeWrapper.allocMemory(32);
-            bXMLElement* ptr3;
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* elementMemory = (bXMLElement*)nativeWrapper.allocMemory(32);
+            bXMLElement* element;
             bool constructed = false;
             try
             {
-                if(ptr != null)
+                if(elementMemory != null)
                 {
-                    int num = nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2);
-                    ptr3 = nativeWrapper.bXMLElement_ctor(ptr, num, null, null);
+                    int tag = nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str);
+                    element = nativeWrapper.bXMLElement_ctor(elementMemory, tag, null, null);
                 }
                 else
                 {
-                    ptr3 = null;
+                    element = null;
                 }
                 constructed = true;
             }
@@ -380,11 +363,11 @@ namespace bXMLManaged
             {
                 if(!constructed)
                 {
-                    nativeWrapper.delete(ptr);
+                    nativeWrapper.delete(elementMemory);
                 }
             }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
-            return new IntPtr(ptr3);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            return new IntPtr(element);
         }
         /// <summary>
         /// Attaches an existing element. The first argument is the int stored at byte offset 20 of
@@ -392,8 +375,8 @@ namespace bXMLManaged
         /// </summary>
         public void bXMLElement_AddChild(IntPtr RootElementPtr, IntPtr ChildElementPtr)
         {
-            bXMLElement* ChildElement = (bXMLElement*)(void*)ChildElementPtr;
-            bXMLElement* RootElement = (bXMLElement*)(void*)RootElementPtr;
+            bXMLElement* ChildElement = (bXMLElement*)ChildElementPtr;
+            bXMLElement* RootElement = (bXMLElement*)RootElementPtr;
             nativeWrapper.bXMLElement_AddChild(*((int*)RootElement + 5), ChildElement, -1);
         }
         /// <summary>
@@ -401,45 +384,42 @@ namespace bXMLManaged
         /// </summary>
         public IntPtr bXMLElement_AddChild(IntPtr RootElementPtr, string Name)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            bXMLElement* RootElement = (bXMLElement*)(void*)RootElementPtr;
-            bXMLElement* ptr2 = nativeWrapper.bXMLElement_AddChild(RootElement, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr), null);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr2);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* RootElement = (bXMLElement*)RootElementPtr;
+            bXMLElement* child = nativeWrapper.bXMLElement_AddChild(RootElement, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), null);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            return new IntPtr(child);
         }
         public IntPtr bXMLElement_AddChild(IntPtr RootElementPtr, string Name, string Data)
         {
-            char* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            bXMLElement* RootElement = (bXMLElement*)(void*)RootElementPtr;
-            bXMLElement* ptr3 = nativeWrapper.bXMLElement_AddChild(RootElement, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2), ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr3);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            bXMLElement* RootElement = (bXMLElement*)RootElementPtr;
+            bXMLElement* child = nativeWrapper.bXMLElement_AddChild(RootElement, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data_str);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            Marshal.FreeHGlobal(new IntPtr(data_str));
+            return new IntPtr(child);
         }
         /// <summary>
         /// tag is a caller index translated through Tags, and the attribute value is text.
         /// </summary>
         public IntPtr SetTextAttribute(IntPtr ElementPtr, int tag, string Data)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            int* ptr2 = Tags;
-            tag = ptr2[tag * 1];
-            bXMLAttrib* ptr3 = nativeWrapper.bXMLElement_SetAttribute((bXMLElement*)(void*)ElementPtr, tag, ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr3);
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            tag = Tags[tag];
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetAttribute((bXMLElement*)ElementPtr, tag, data_str);
+            Marshal.FreeHGlobal(new IntPtr(data_str));
+            return new IntPtr(attribute);
         }
         public IntPtr SetTextAttribute(IntPtr ElementPtr, string Name, string Data)
         {
-            char* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            bXMLElement* ElementPtr2 = (bXMLElement*)(void*)ElementPtr;
-            bXMLAttrib* ptr3 = nativeWrapper.bXMLElement_SetAttribute(ElementPtr2, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2), ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr3);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            bXMLElement* Element = (bXMLElement*)ElementPtr;
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetAttribute(Element, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data_str);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            Marshal.FreeHGlobal(new IntPtr(data_str));
+            return new IntPtr(attribute);
         }
         /// <summary>
         /// true and false go to the native side as 1 and 0.
@@ -447,11 +427,11 @@ namespace bXMLManaged
         public IntPtr SetBoolAttribute(IntPtr ElementPtr, string Name, 
             [MarshalAs(UnmanagedType.U1)] bool data)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            bXMLElement* ElementPtr2 = (bXMLElement*)(void*)ElementPtr;
-            bXMLAttrib* ptr2 = nativeWrapper.bXMLElement_SetAttribute(ElementPtr2, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr), data ? 1 : 0);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr2);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* Element = (bXMLElement*)ElementPtr;
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetAttribute(Element, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data ? 1 : 0);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            return new IntPtr(attribute);
         }
         /// <summary>
         /// Unlike SetTextAttribute, this uses the four-argument native overload with a trailing
@@ -459,47 +439,44 @@ namespace bXMLManaged
         /// </summary>
         public IntPtr SetAttribute(IntPtr ElementPtr, string Name, string Data)
         {
-            char* ptr = null;
-            char* ptr2 = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            bXMLElement* ElementPtr2 = (bXMLElement*)(void*)ElementPtr;
-            bXMLAttrib* ptr3 = nativeWrapper.bXMLElement_SetAttribute(ElementPtr2, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr2), ptr, null);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr2));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr3);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            bXMLElement* Element = (bXMLElement*)ElementPtr;
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetAttribute(Element, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data_str, null);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            Marshal.FreeHGlobal(new IntPtr(data_str));
+            return new IntPtr(attribute);
         }
         /// <summary>
         /// tag is a caller index translated through Tags.
         /// </summary>
         public IntPtr SetIntAttribute(IntPtr ElementPtr, int tag, int data)
         {
-            int* ptr = Tags;
-            tag = ptr[tag * 1];
-            bXMLAttrib* ptr2 = nativeWrapper.bXMLElement_SetIntAttribute((bXMLElement*)(void*)ElementPtr, tag, data);
-            return new IntPtr(ptr2);
+            tag = Tags[tag];
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetIntAttribute((bXMLElement*)ElementPtr, tag, data);
+            return new IntPtr(attribute);
         }
         public IntPtr SetIntAttribute(IntPtr ElementPtr, string Name, int data)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            bXMLElement* ElementPtr2 = (bXMLElement*)(void*)ElementPtr;
-            bXMLAttrib* ptr2 = nativeWrapper.bXMLElement_SetIntAttribute(ElementPtr2, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr), data);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr2);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* Element = (bXMLElement*)ElementPtr;
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetIntAttribute(Element, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            return new IntPtr(attribute);
         }
         public IntPtr SetRealAttribute(IntPtr ElementPtr, int tag, double data)
         {
-            int* ptr = Tags;
-            tag = ptr[tag * 1];
-            bXMLAttrib* ptr2 = nativeWrapper.bXMLElement_SetRealAttribute((bXMLElement*)(void*)ElementPtr, tag, data);
-            return new IntPtr(ptr2);
+            tag = Tags[tag];
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetRealAttribute((bXMLElement*)ElementPtr, tag, data);
+            return new IntPtr(attribute);
         }
         public IntPtr SetRealAttribute(IntPtr ElementPtr, string Name, double data)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            bXMLElement* ElementPtr2 = (bXMLElement*)(void*)ElementPtr;
-            bXMLAttrib* ptr2 = nativeWrapper.bXMLElement_SetRealAttribute(ElementPtr2, nativeWrapper.addTag(&bXMLDocUnman->dictionary, ptr), data);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
-            return new IntPtr(ptr2);
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            bXMLElement* Element = (bXMLElement*)ElementPtr;
+            bXMLAttrib* attribute = nativeWrapper.bXMLElement_SetRealAttribute(Element, nativeWrapper.addTag(&bXMLDocUnman->dictionary, name_str), data);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
+            return new IntPtr(attribute);
         }
         /// <summary>
         /// Returns NaN when the attribute is absent or holds anything but exactly one value. A
@@ -507,38 +484,33 @@ namespace bXMLManaged
         /// </summary>
         public double GetRealAttribute(IntPtr ElementPtr, int tag)
         {
-            bXMLAttrib* ptr = null;
-            bXMLAttrib* AttribPTR;
             double result = double.NaN;
-            bXMLElement* Elm = (bXMLElement*)(void*)ElementPtr;
-            int* ptr2 = Tags;
-            tag = ptr2[tag * 1];
-            AttribPTR = nativeWrapper.bXMLElement_GetAttribute(Elm, tag);
+            bXMLElement* Elm = (bXMLElement*)ElementPtr;
+            tag = Tags[tag];
+            bXMLAttrib* AttribPTR = nativeWrapper.bXMLElement_GetAttribute(Elm, tag);
             if(AttribPTR != null)
             {
                 // The attribute's data block starts 4 bytes into the attribute.
-                ptr = (bXMLAttrib*)((byte*)AttribPTR + 4);
-                if(nativeWrapper.bXMLData_GetCount((bXMLData*)ptr) == 1)
+                bXMLData* data = (bXMLData*)((byte*)AttribPTR + 4);
+                if(nativeWrapper.bXMLData_GetCount(data) == 1)
                 {
-                    result = nativeWrapper.bXMLData_GetReal((bXMLData*)ptr, 0);
+                    result = nativeWrapper.bXMLData_GetReal(data, 0);
                 }
             }
             return result;
         }
         public int ChildCount(IntPtr ElementPtr)
         {
-            int result = nativeWrapper.bXMLElement_GetNumChildren((bXMLElement*)(void*)ElementPtr);
-            return result;
+            return nativeWrapper.bXMLElement_GetNumChildren((bXMLElement*)ElementPtr);
         }
         /// <summary>
         /// Returns IntPtr.Zero if the native call yields null.
         /// </summary>
         public IntPtr GetChildByTag(IntPtr ElementPtr, int tag)
         {
-            int* ptr = Tags;
-            tag = ptr[tag * 1];
-            bXMLElement* ptr2 = nativeWrapper.bXMLElement_GetChildByTag((bXMLElement*)(void*)ElementPtr, tag);
-            return new IntPtr(ptr2);
+            tag = Tags[tag];
+            bXMLElement* child = nativeWrapper.bXMLElement_GetChildByTag((bXMLElement*)ElementPtr, tag);
+            return new IntPtr(child);
         }
         /// <summary>
         /// An element's data block starts 8 bytes into the element. All Set and Get data methods
@@ -546,24 +518,22 @@ namespace bXMLManaged
         /// </summary>
         public double GetRealData(IntPtr ElementPtr, int Index)
         {
-            double result = nativeWrapper.bXMLData_GetReal((bXMLData*)((byte*)(void*)ElementPtr + 8), Index);
-            return result;
+            return nativeWrapper.bXMLData_GetReal((bXMLData*)((byte*)ElementPtr + 8), Index);
         }
         public double GetRealData(IntPtr ElementPtr)
         {
-            double result = nativeWrapper.bXMLData_GetReal((bXMLData*)((byte*)(void*)ElementPtr + 8), 0);
-            return result;
+            return nativeWrapper.bXMLData_GetReal((bXMLData*)((byte*)ElementPtr + 8), 0);
         }
         /// <summary>
         /// Keepchanges goes to the native side as 1 or 0.
         /// </summary>
         public void Unlock(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool Keepchanges)
         {
-            nativeWrapper.bXMLElement_Unlock((bXMLElement*)(void*)ElementPtr, Keepchanges ? 1 : 0);
+            nativeWrapper.bXMLElement_Unlock((bXMLElement*)ElementPtr, Keepchanges ? 1 : 0);
         }
         public void Lock(IntPtr ElementPtr)
         {
-            nativeWrapper.bXMLElement_Lock((bXMLElement*)(void*)ElementPtr);
+            nativeWrapper.bXMLElement_Lock((bXMLElement*)ElementPtr);
         }
         /// <summary>
         /// Reads the 32-bit root pointer at byte offset 4 of the document.
@@ -575,8 +545,7 @@ namespace bXMLManaged
         [return: MarshalAs(UnmanagedType.U1)]
         public bool bXMLElement_Compress(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool keepkids)
         {
-            bool result = nativeWrapper.bXMLElement_Compress((bXMLElement*)(void*)ElementPtr, keepkids ? (byte)1 : (byte)0) != 0;
-            return result;
+            return nativeWrapper.bXMLElement_Compress((bXMLElement*)ElementPtr, keepkids ? (byte)1 : (byte)0) != 0;
         }
         /// <summary>
         /// Same as passing keepkids = false.
@@ -584,39 +553,38 @@ namespace bXMLManaged
         [return: MarshalAs(UnmanagedType.U1)]
         public bool bXMLElement_Compress(IntPtr ElementPtr)
         {
-            bool result = nativeWrapper.bXMLElement_Compress((bXMLElement*)(void*)ElementPtr, 0) != 0;
-            return result;
+            return nativeWrapper.bXMLElement_Compress((bXMLElement*)ElementPtr, 0) != 0;
         }
         /// <summary>
         /// Uses the text overload of bXMLData_Set with 0 as the trailing argument.
         /// </summary>
         public void Set(IntPtr ElementPtr, string Data)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Data);
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
-            nativeWrapper.bXMLData_Set(DataPtr, ptr, 0);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
+            char* data_str = (char*)Marshal.StringToHGlobalUni(Data);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
+            nativeWrapper.bXMLData_Set(DataPtr, data_str, 0);
+            Marshal.FreeHGlobal(new IntPtr(data_str));
         }
         public void SetText(IntPtr ElementPtr, string Text)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Text);
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
-            nativeWrapper.bXMLData_SetText(DataPtr, ptr, 0);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
+            char* text_str = (char*)Marshal.StringToHGlobalUni(Text);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
+            nativeWrapper.bXMLData_SetText(DataPtr, text_str, 0);
+            Marshal.FreeHGlobal(new IntPtr(text_str));
         }
         public void SetInt(IntPtr ElementPtr, int data)
         {
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
             nativeWrapper.bXMLData_Set(DataPtr, data);
         }
         public void SetReal(IntPtr ElementPtr, double data)
         {
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
             nativeWrapper.bXMLData_Set(DataPtr, data);
         }
         public void SetBool(IntPtr ElementPtr, [MarshalAs(UnmanagedType.U1)] bool data)
         {
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
             nativeWrapper.bXMLData_SetBool(DataPtr, data ? 1 : 0);
         }
         /// <summary>
@@ -624,7 +592,7 @@ namespace bXMLManaged
         /// </summary>
         public void SetRealArray(IntPtr ElementPtr, double* data, int len)
         {
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
             nativeWrapper.bXMLData_SetArray(DataPtr, data, len);
         }
         /// <summary>
@@ -632,7 +600,7 @@ namespace bXMLManaged
         /// </summary>
         public void SetIntArray(IntPtr ElementPtr, int* data, int len)
         {
-            bXMLData* DataPtr = (bXMLData*)((byte*)(void*)ElementPtr + 8);
+            bXMLData* DataPtr = (bXMLData*)((byte*)ElementPtr + 8);
             nativeWrapper.bXMLData_SetArray(DataPtr, data, len);
         }
         /// <summary>
@@ -674,15 +642,15 @@ namespace bXMLManaged
         }
         public void bXMLFile_AddKeyElement(string Name)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            nativeWrapper.bXMLFile_AddKeyElement(bXMLFileUnman, ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            nativeWrapper.bXMLFile_AddKeyElement(bXMLFileUnman, name_str);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
         }
         public void bXMLFile_SetFilename(string Name)
         {
-            char* ptr = (char*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalUni(Name);
-            nativeWrapper.bXMLFile_SetFilename(bXMLFileUnman, ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new IntPtr(ptr));
+            char* name_str = (char*)Marshal.StringToHGlobalUni(Name);
+            nativeWrapper.bXMLFile_SetFilename(bXMLFileUnman, name_str);
+            Marshal.FreeHGlobal(new IntPtr(name_str));
         }
         /// <summary>
         /// Null arguments to Write; output goes to the file name set earlier.
@@ -725,8 +693,7 @@ namespace bXMLManaged
             {
                 if(navMemory != null)
                 {
-                    int* ptr = (int*)bXMLDocUnman + 1;
-                    nav = nativeWrapper.bXMLNav_ctor(navMemory, ptr[0u]);
+                    nav = nativeWrapper.bXMLNav_ctor(navMemory, *((int*)bXMLDocUnman + 1));
                 }
                 else
                 {
