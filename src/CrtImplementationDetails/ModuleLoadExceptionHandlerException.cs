@@ -42,21 +42,8 @@ namespace CrtImplementationDetails
         {
             string innerException = (InnerException != null) ? InnerException.ToString() : string.Empty;
             string nestedException = (NestedException != null) ? NestedException.ToString() : string.Empty;
-            object[] array = new object[4];
-            array[0] = GetType();
-            object[] array2 = array;
-            int num = 1;
             string message = (Message != null) ? Message : string.Empty;
-            array2[num] = message;
-            object[] array3 = array;
-            int num2 = 2;
-            string str3 = (innerException != null) ? innerException : string.Empty;
-            array3[num2] = str3;
-            object[] array4 = array;
-            int num3 = 3;
-            string str4 = (nestedException != null) ? nestedException : string.Empty;
-            array4[num3] = str4;
-            return string.Format(formatString, array4);
+            return string.Format(formatString, GetType(), message, innerException, nestedException);
         }
         [SecurityCritical]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -17,13 +17,13 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
-            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            bool lockTaken = false;
+            RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
-                // flag is set only if the lock was taken, so Exit runs only when it must.
-                Monitor.Enter(@lock, ref flag);
+                RuntimeHelpers.PrepareConstrainedRegions();
+                // Exit runs only when Enter took the lock.
+                Monitor.Enter(@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can run during unload without further
                 // JIT work.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -31,7 +31,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -53,33 +53,21 @@ namespace CrtImplementationDetails
         [PrePrepareMethod, SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
-            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            bool lockTaken = false;
+            RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+                RuntimeHelpers.PrepareConstrainedRegions();
                 // Held while handlers run, so AddHandler blocks until the run finishes.
-                Monitor.Enter(@lock, ref flag);
-                IEnumerator enumerator = GetEnumerator();
-                try
+                Monitor.Enter(@lock, ref lockTaken);
+                foreach (EventHandler handler in this)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        ((EventHandler) enumerator.Current)(source, arguments);
-                    }
-                }
-                finally
-                {
-                    IDisposable disposable = enumerator as IDisposable;
-                    if (disposable != null)
-                    {
-                        disposable.Dispose();
-                    }
+                    handler(source, arguments);
                 }
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
